@@ -3,7 +3,7 @@ using System.Linq;
 using ConfiguratorTypes.Connections;
 using ConfiguratorTypes.Devices.Schemas;
 using ConfiguratorTypes.Protocol;
-using ConfiguratorTypes.Utils;
+using static ConfiguratorTypes.Utils;
 
 namespace ConfiguratorTypes.Devices
 {
@@ -248,7 +248,7 @@ namespace ConfiguratorTypes.Devices
 
                 readProgress += 50;
             }
-            else if (Schema.ReadWriteParams.ReadMode == ENReadMode.OneByOne)
+            else if (Schema.ReadWriteParams.ReadMode == ENReadMode.Single)
             {
                 int progressStart = readProgress;
                 int regReded = 0;
@@ -582,7 +582,7 @@ namespace ConfiguratorTypes.Devices
 
                 readProgress += 50;
             }
-            else if (Schema.ReadWriteParams.ReadMode == ENReadMode.OneByOne)
+            else if (Schema.ReadWriteParams.ReadMode == ENReadMode.Single)
             {
                 var registers = Schema.GetRegisters(registerType);
                 int progressStart = readProgress;
@@ -1036,7 +1036,7 @@ namespace ConfiguratorTypes.Devices
                     switch (mData.ConnectionParam)
                     {
                         case ENConnectionParam.Speed:
-                            prms.BaudRate = Utils.Utils.RegToBaudRate(options, values[0]);
+                            prms.BaudRate = Utils.RegToBaudRate(options, values[0]);
                             // When an apply register exists, reconnect waits for
                             // WriteKickRegister.
                             if (reconnectHandler != null && !isApplyCmd) reconnectHandler(this);
@@ -1057,12 +1057,12 @@ namespace ConfiguratorTypes.Devices
                             break;
 
                         case ENConnectionParam.Party:
-                            prms.Parity = Utils.Utils.RegToParity(options, values[0]);
+                            prms.Parity = Utils.RegToParity(options, values[0]);
                             if(reconnectHandler != null && !isApplyCmd) reconnectHandler(this);
                             break;
 
                         case ENConnectionParam.StopBits:
-                            prms.StopBits = Utils.Utils.RegToStopBits(options, values[0]);
+                            prms.StopBits = Utils.RegToStopBits(options, values[0]);
                             if(reconnectHandler != null && !isApplyCmd ) reconnectHandler(this);
                             break;
 

@@ -7,7 +7,7 @@ namespace ConfiguratorTypes.Tools
     public static class EnumToString
     {
         /// <summary> Перевести Enum в строку </summary>
-        public static string Print(ENBaudRate baudRate)
+        public static string Print(this ENBaudRate baudRate)
         {
             // Values not listed here give "0".
             switch (baudRate)
@@ -40,7 +40,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         /// <summary> Перевести Enum в строку </summary>
-        public static string Print(System.IO.Ports.Parity parity)
+        public static string Print(this System.IO.Ports.Parity parity)
         {
             // Unlisted values fall through to "None".
             switch (parity)
@@ -62,7 +62,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         /// <summary> Перевести Enum в строку </summary>
-        public static string Print(System.IO.Ports.StopBits stopBits)
+        public static string Print(this System.IO.Ports.StopBits stopBits)
         {
             switch (stopBits)
             {

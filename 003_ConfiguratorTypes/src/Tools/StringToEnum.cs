@@ -9,7 +9,7 @@ namespace ConfiguratorTypes.Tools
     public static class StringToEnum
     {
         ///<summary> Преоборазует строку в ENBaudRate </summary>
-        public static ENBaudRate ParseEnBaudRate(string enumStr)
+        public static ENBaudRate ParseEnBaudRate(this string enumStr)
         {
             // Matching is exact and case-sensitive, with no trimming. Any unknown text, including
             // null, gives BS_115200.
@@ -41,7 +41,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         ///<summary> Преоборазует строку в StopBits </summary>
-        public static StopBits ParseStopBits(string enumStr)
+        public static StopBits ParseStopBits(this string enumStr)
         {
             // Exact, case-sensitive match; anything else gives One.
             switch (enumStr)
@@ -60,7 +60,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         ///<summary> Преоборазует строку в Parity </summary>
-        public static Parity ParseParity(string enumStr)
+        public static Parity ParseParity(this string enumStr)
         {
             // Exact, case-sensitive match; anything else gives None.
             switch (enumStr)
@@ -84,7 +84,7 @@ namespace ConfiguratorTypes.Tools
 
 
         ///<summary> Преоборазует строку в ENConnectionParam </summary>
-        public static ENConnectionParam ParseEnConnectionParam(string enumStr)
+        public static ENConnectionParam ParseEnConnectionParam(this string enumStr)
         {
             // Null or blank text gives None, so the parser does not reach Format, which would
             // throw on null.
@@ -112,7 +112,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         /// <summary> Преоборазует строку в ENRegisterType </summary>
-        public static ENRegisterType ParseEnRegisterType(string enumStr)
+        public static ENRegisterType ParseEnRegisterType(this string enumStr)
         {
             // Format throws on null, since there is no blank check here; unknown text throws
             // InvalidCastException.
@@ -128,7 +128,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         /// <summary> Преоборазует строку в ENReadMode </summary>
-        public static ENReadMode ParseEnReadMode(string enumStr)
+        public static ENReadMode ParseEnReadMode(this string enumStr)
         {
 
             switch (Format(enumStr))
@@ -150,7 +150,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         /// <summary> Преоборазует строку в ENWriteMode </summary>
-        public static ENWriteMode ParseEnWriteMode(string enumStr)
+        public static ENWriteMode ParseEnWriteMode(this string enumStr)
         {
 
             // Only "single" is accepted; any other write mode throws.
@@ -165,7 +165,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         /// <summary> Преоборазует строку в ENCoilType </summary>
-        public static ENCoilType ParseEnCoilType(string enumStr)
+        public static ENCoilType ParseEnCoilType(this string enumStr)
         {
 
             switch (Format(enumStr))
@@ -182,7 +182,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         /// <summary> Преоборазует строку в ENDataType </summary>
-        public static ENDataType ParseEnDataType(string enumStr)
+        public static ENDataType ParseEnDataType(this string enumStr)
         {
             switch (Format(enumStr))
             {
@@ -210,7 +210,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         /// <summary> Преоборазует строку в ENReverseMode </summary>
-        public static ENReverseMode ParseEnReverseMode(string enumStr)
+        public static ENReverseMode ParseEnReverseMode(this string enumStr)
         {
             // Blank or null text means no reversal.
             if (string.IsNullOrWhiteSpace(enumStr)) return ENReverseMode.None;
@@ -233,7 +233,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         /// <summary> Преоборазует строку в ENRegisterMode </summary>
-        public static ENRegisterMode ParseEnRegisterMode(string enumStr)
+        public static ENRegisterMode ParseEnRegisterMode(this string enumStr)
         {
             if (TryParseDefEnRegisterMode(enumStr, out ENRegisterMode mode))
                 return mode;
@@ -242,7 +242,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         /// <summary> Try Преоборазует строку в ENRegisterMode </summary>
-        public static bool TryParseDefEnRegisterMode(string enumStr, out ENRegisterMode mode)
+        public static bool TryParseDefEnRegisterMode(this string enumStr, out ENRegisterMode mode)
         {
             // Unknown text sets mode to Read and returns false; ParseEnRegisterMode turns that
             // into an exception.
@@ -263,7 +263,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         /// <summary> Преоборазует строку в ENCalculationMethodType </summary>
-        public static ENCalculationMethodType ParseEnCalculationMethodType(string enumStr)
+        public static ENCalculationMethodType ParseEnCalculationMethodType(this string enumStr)
         {
             switch (Format(enumStr))
             {

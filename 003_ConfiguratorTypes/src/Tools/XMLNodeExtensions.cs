@@ -6,7 +6,7 @@ namespace ConfiguratorTypes.Tools
     public static class XmlNodeExtensions
     {
         ///<summary> Получить узел-строку </summary>
-        public static string GetString(this XmlNode rootNode, string nodeName, string defValue)
+        public static string GetString(this XmlNode rootNode, string nodeName, string defValue = "")
         {
             // nodeName is an XPath expression relative to rootNode; a missing node gives defValue.
             XmlNode node = rootNode.SelectSingleNode(nodeName);
@@ -31,7 +31,7 @@ namespace ConfiguratorTypes.Tools
         }
 
         ///<summary> Получить аттрибут-string, если не удасться то - вернет def </summary>
-        public static string GetAttributeString(this XmlNode node, string atrName, string defValue)
+        public static string GetAttributeString(this XmlNode node, string atrName, string defValue = "")
         {
             if (node.TryGetAttribute(atrName, out XmlNode atr))
                 return atr.InnerText;

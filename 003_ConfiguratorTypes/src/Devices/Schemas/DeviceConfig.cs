@@ -18,7 +18,7 @@ namespace ConfiguratorTypes.Devices.Schemas
         private readonly bool _isReadOnly;
 
         #region ИНИЦИАЛИЗАЦИЯ
-        public DeviceConfig(DeviceSchema schema, Device device, bool isReadOnly)
+        public DeviceConfig(DeviceSchema schema, Device device, bool isReadOnly = true)
         {
             _schema = schema;
             _isReadOnly = isReadOnly;
