@@ -208,7 +208,7 @@ namespace WinConfiguratorWPF
 
 			CommandSender.SendSetConnectorParams(devConnParams);
 			ActiveConnParam = devConnParams;
-			return CommandSender.SendConnect(devAdr);
+			return CommandSender.SendConnect(devAdr, devConnParams.GetConnectionType());
 		}
 
 		public bool DisconnectFromDevice()

@@ -5,7 +5,6 @@ using ConfiguratorTypes.Devices;
 using ConfiguratorTypes.Devices.Schemas;
 using System.Xml;
 using ConfiguratorTypes.Tools;
-using ConfiguratorTypes.UiConfigData;
 
 namespace WinConfiguratorWPF
 {

@@ -174,4 +174,14 @@ namespace WinConfiguratorWPF
             this.ts = DateTime.Now;
         }
     }
+
+    /// <summary>
+    /// Тип сообщения (цвет статусного окна)
+    /// </summary>
+    public enum ENMessageType { Success, Info, Warn, Error }
+
+    /// <summary>
+    /// Режим вывода сообщений: Row - только последнее
+    /// </summary>
+    public enum ENLogType { Row }
 }

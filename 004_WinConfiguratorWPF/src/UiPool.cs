@@ -386,6 +386,14 @@ namespace WinConfiguratorWPF
 
     }
 
+    /// <summary>
+    /// Тип элемента пула; порядок задаёт номер блока (type * POOL_SIZE)
+    /// </summary>
+    public enum EControlType { Label, Edit, Combo }
 
+    /// <summary>
+    /// Столбец таблицы регистров, в который ставится элемент
+    /// </summary>
+    public enum EColType { Name, Value }
 
 }

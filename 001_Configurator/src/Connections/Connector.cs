@@ -33,7 +33,7 @@ namespace Configurator.Connections
 
         /// <summary>
         /// The incoming parameters are rewrapped in the type that matches the connection kind, so
-        /// Parameters holds serial or TCP settings as needed. UDP shares the TCP parameter type.
+        /// Parameters holds serial or TCP settings as needed. OverTcp shares the TCP parameter type.
         /// </summary>
         protected Connector(ConnectorParams parameters)
         {
@@ -43,11 +43,11 @@ namespace Configurator.Connections
 
             switch (Type)
             { 
-                case (ENConnectorType.COM) :
+                case (ENConnectorType.SerialPort) :
                     Parameters = new ConnectorParamsSerialPort(parameters);
                     break;
 
-                case (ENConnectorType.UDP):
+                case (ENConnectorType.OverTcp):
                 case (ENConnectorType.TCP):
                     Parameters = new ConnectorTcpClient(parameters);
                     break;

@@ -48,7 +48,7 @@ namespace Configurator.ModBus
         /// <summary>
         /// Same as PushOverTcp but with Modbus TCP framing (CreateIp), not RTU.
         /// </summary>
-        public CommandResult<bool> PushTcp (object[] args)
+        public CommandResult<bool> PushTcp (params object[] args)
         {
             var result = new bool[1];
             try

@@ -30,12 +30,15 @@ namespace ConfiguratorTypes.Connections
         }
 
         /// <summary>
-        /// Copies only EndPoint; EndPointStr, IsModbusToTcp and TimeOutModbus keep their defaults,
-        /// and a non-TCP argument throws InvalidCastException.
+        /// A non-TCP argument throws InvalidCastException.
         /// </summary>
         public ConnectorTcpClient(ConnectorParams newParams) : base(newParams)
         {
-            EndPoint = ((ConnectorTcpClient) newParams).EndPoint;
+            var p = (ConnectorTcpClient) newParams;
+            EndPoint = p.EndPoint;
+            EndPointStr = p.EndPointStr;
+            IsModbusToTcp = p.IsModbusToTcp;
+            TimeOutModbus = p.TimeOutModbus;
         }
 
         /// <summary>

@@ -23,8 +23,8 @@ namespace WinConfiguratorWPF.Command
             int.TryParse(SlaveId, out adr);
             // The casts to byte keep only the low 8 bits, so an id of 256 becomes 0.
             ClientManager.ConnectToDevice((byte)adr, connectorParams);
-            var model = ClientManager.CommandSender.SendReadModel((byte)adr, IsModbusTcp ? ENConnectorType.CCSP_Modbus_TCP : ENConnectorType.CCSP_Native_TCP, 400);
-            var modification = ClientManager.CommandSender.SendReadModification((byte)adr, IsModbusTcp ? ENConnectorType.CCSP_Modbus_TCP : ENConnectorType.CCSP_Native_TCP, 400);
+            var model = ClientManager.CommandSender.SendReadModel((byte)adr, IsModbusTcp ? ENConnectorType.TCP : ENConnectorType.OverTcp, 400);
+            var modification = ClientManager.CommandSender.SendReadModification((byte)adr, IsModbusTcp ? ENConnectorType.TCP : ENConnectorType.OverTcp, 400);
             // The device passes when its model and modification codes are non-zero and both belong
             // to the schema.
             if (model != 0 && modification != 0 && DeviceSchema != null && DeviceSchema.ModelCodes.Contains(model) && DeviceSchema.ModificationCodes.Contains(modification))
@@ -34,7 +34,7 @@ namespace WinConfiguratorWPF.Command
 
             // Otherwise any successful read of one holding register counts as a reachable device.
             ClientManager.CommandSender.SendSetConnectorParams(connectorParams);
-            var mv = ClientManager.CommandSender.SendReadHoldingRegisters((byte)adr, 1, 1, null, IsModbusTcp ? ENConnectorType.CCSP_Modbus_TCP : ENConnectorType.CCSP_Native_TCP);
+            var mv = ClientManager.CommandSender.SendReadHoldingRegisters((byte)adr, 1, 1, null, IsModbusTcp ? ENConnectorType.TCP : ENConnectorType.OverTcp);
             if (mv != null)
                 return mv.Any();
             return false;

@@ -117,7 +117,7 @@ namespace ServerApp
         private void updateTimer_Tick(object sender, EventArgs e)
         {
             //Обновление списока портов
-            if (_appManager.ServerManager.Modbus.Connector.Parameters.GetConnectionType() == ConfiguratorTypes.Connections.ENConnectorType.CPT_SERIAL)
+            if (_appManager.ServerManager.Modbus.Connector.Parameters.GetConnectionType() == ConfiguratorTypes.Connections.ENConnectorType.SerialPort)
             {
                 var parameters = (ConfiguratorTypes.Connections.ConnectorParamsSerialPort)_appManager.ServerManager.Modbus.Connector.Parameters;
 
@@ -371,11 +371,11 @@ namespace ServerApp
         // Получение состояния автозагрузки из Task Scheduler
         private bool GetStartupTaskScheduler()
         {
-            TaskScheduler.TaskScheduler scheduler =
-                (TaskScheduler.TaskScheduler)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
+            TaskScheduler.TaskScheduler scheduler;
 
             try
             {
+                scheduler = (TaskScheduler.TaskScheduler)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
                 // Null arguments connect to the local computer as the current user.
                 scheduler.Connect(null, null, null, null);
             }
@@ -425,11 +425,11 @@ namespace ServerApp
                 _createTaskFlag = 8;    // значок x (удалить задачу)
             }
 
-            TaskScheduler.TaskScheduler scheduler =
-                (TaskScheduler.TaskScheduler)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
+            TaskScheduler.TaskScheduler scheduler;
 
             try
             {
+                scheduler = (TaskScheduler.TaskScheduler)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0F87369F-A4E5-4CFC-BD3E-73E6154572DD")));
                 scheduler.Connect(null, null, null, null);
             }
             catch (Exception e)

@@ -72,12 +72,12 @@ namespace Configurator.Connections.SerialPort
                         
 
                         var baudRates = (ENBaudRate[]) Enum.GetValues(typeof(ENBaudRate));
-                        // Line speeds are tried from the last enum value down. BR0 is skipped
+                        // Line speeds are tried from the last enum value down. BS_NONE is skipped
                         // because it is not a real speed.
                         for (int k = baudRates.Length - 1; k >= 0; k--)
                         {
                             var baudrate = baudRates[k];
-                            if (baudrate == ENBaudRate.BR0)
+                            if (baudrate == ENBaudRate.BS_NONE)
                             {
                                 continue;
                             }

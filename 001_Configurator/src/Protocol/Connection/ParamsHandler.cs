@@ -23,7 +23,7 @@ namespace Configurator.Protocol.Connection
             result.Arguments.Add("type", conParams.GetConnectionType().ToString());
             try
             {
-                string par = conParams.GetConnectionType() == ENConnectorType.serialPort
+                string par = conParams.GetConnectionType() == ENConnectorType.SerialPort
                     ? XMLSerializer.Serialize((ConnectorParamsSerialPort) conParams)
                     : XMLSerializer.Serialize((ConnectorTcpClient)conParams);
                 result.Arguments.Add("param", par);
@@ -44,7 +44,7 @@ namespace Configurator.Protocol.Connection
             string ser = cmd.Arguments.getStringVal("param", "");
             switch (cmd.ConnectorType)
             {
-                case ENConnectorType.serialPort:
+                case ENConnectorType.SerialPort:
                     var sPortPar = XMLSerializer.Deserialize<ConnectorParamsSerialPort>(ser);
                     lock (_syncObject)
                     {
@@ -54,8 +54,8 @@ namespace Configurator.Protocol.Connection
 
                     break;
 
-                case ENConnectorType.tcpEth:
-                case ENConnectorType.tcpSerialConverter:
+                case ENConnectorType.TCP:
+                case ENConnectorType.OverTcp:
                     lock (_syncObject)
                     {
                         var tcpPar = XMLSerializer.Deserialize<ConnectorTcpClient>(ser);
@@ -63,7 +63,7 @@ namespace Configurator.Protocol.Connection
                         tcpPar.EndPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(endPointSplt[0]), Int32.Parse(endPointSplt[1]));
                         ConnectorTcp tcpCon = new ConnectorTcp(tcpPar);
                         Modbus<ushort> tcpModbus = null;
-                        if (cmd.ConnectorType == ENConnectorType.tcpEth)
+                        if (cmd.ConnectorType == ENConnectorType.TCP)
                         {
                             tcpModbus = new ModbusTcp(tcpCon);
                         }
@@ -87,7 +87,7 @@ namespace Configurator.Protocol.Connection
         public static CommandResult FindParams(Command cmd)
         {
             CommandResult result = new CommandResult();
-            bool isSerialPort = ((int)cmd.ConnectorType & (int)ENConnectorType.serialPort) != 0;
+            bool isSerialPort = ((int)cmd.ConnectorType & (int)ENConnectorType.SerialPort) != 0;
 
             byte devAdr = (byte)cmd.Arguments.getIntVal("devAdr", 1);
             byte devAdrBegin = (byte)cmd.Arguments.getIntVal("devAdrBegin", devAdr);
@@ -133,7 +133,7 @@ namespace Configurator.Protocol.Connection
 
         public static CommandResult StopFindParams(Command cmd)
         {
-            if (cmd.ConnectorType == ENConnectorType.serialPort)
+            if (cmd.ConnectorType == ENConnectorType.SerialPort)
             {
                 ConnectorFinderSerialPort.Stop();
             }
@@ -170,7 +170,7 @@ namespace Configurator.Protocol.Connection
 
             switch (cmd.ConnectorType)
             {
-                case ENConnectorType.serialPort:
+                case ENConnectorType.SerialPort:
                     int writeTimeout = cmd.Arguments.getIntVal("writeTimeout", 100);
                     if (writeTimeout < 50) writeTimeout = 50;
                     if (writeTimeout > 1000) writeTimeout = 1000;
@@ -185,7 +185,7 @@ namespace Configurator.Protocol.Connection
                     
                     break;
 
-                case ENConnectorType.tcpEth:
+                case ENConnectorType.TCP:
                     lock (_syncObject)
                     {
                         result.IsSuccess = Manager.Instance.Modbus.Connect((byte)adr, 100, 100);
@@ -193,7 +193,7 @@ namespace Configurator.Protocol.Connection
 
                     break;
 
-                case ENConnectorType.tcpSerialConverter:
+                case ENConnectorType.OverTcp:
                     lock (_syncObject)
                     {
                         result.IsSuccess = Manager.Instance.Modbus.Connect((byte)adr, 100, 100);

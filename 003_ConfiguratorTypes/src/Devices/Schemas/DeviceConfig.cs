@@ -399,10 +399,14 @@ namespace ConfiguratorTypes.Devices.Schemas
                 value = Math.Round(value);         // Убираем цифры после запятой!!!
 
             // For 16-bit types the value is then cut to its low 16 bits, so a negative signed
-            // value like -1 is stored as 65535, matching the read path.
-            uint convertVal = (uint)value;
-            if (dataType != ENDataType.FloatBE && dataType != ENDataType.FloatLE && dataType != ENDataType.Int32LE && dataType != ENDataType.Int32BE)
-                convertVal = (ushort)value;
+            // value like -1 is stored as 65535, matching the read path (through long: a negative
+            // double cast straight to an unsigned type is undefined and gives 0 under Mono).
+            // Float types store the bits of the single, as the read path reinterprets them.
+            uint convertVal = (uint)(long)value;
+            if (dataType == ENDataType.FloatBE || dataType == ENDataType.FloatLE)
+                convertVal = BitConverter.ToUInt32(BitConverter.GetBytes((float)value), 0);
+            if (dataType != ENDataType.FloatBE && dataType != ENDataType.FloatLE && dataType != ENDataType.Int32LE && dataType != ENDataType.Int32BE && dataType != ENDataType.UInt32LE && dataType != ENDataType.UInt32BE)
+                convertVal = (ushort)(long)value;
 
             // The 32-bit limit checks run before the 16-bit ones; when checks are off, a later
             // 16-bit check can overwrite the value chosen here.

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using ConfiguratorTypes;
-using ConfiguratorTypes.Command;
 using ConfiguratorTypes.Connections;
 using ConfiguratorTypes.Devices;
 using ConfiguratorTypes.Tools;

@@ -77,7 +77,7 @@ namespace WinConfiguratorWPF.Views.Windows
             var toggleIsModbusToTcp = new CommandSync(o => IsModbusToTcp = Convert.ToBoolean(o), null, null);
             // The initial protocol comes from the saved flags. With no saved settings it defaults
             // to Modbus TCP.
-            toggleIsModbusToTcp.Execute(Settings.Instance.FindSettings?.ConnectorType.HasFlag(ENConnectorType.TcpModbus) ?? true);
+            toggleIsModbusToTcp.Execute(Settings.Instance.FindSettings?.ConnectorType.HasFlag(ENConnectorType.TCP) ?? true);
             ToggleIsRtuMode.Execute(true);
             ToggleIsRtuMode_AddDevice.Execute(true);
             bTestResult.Visibility = Visibility.Collapsed;
@@ -221,15 +221,15 @@ namespace WinConfiguratorWPF.Views.Windows
             Port_searchTcp.Text = findParams?.IpPort.ToString() ?? "502";
             SlaveIdStart_searchTcp.Text = findParams?.ModbusArdFirst.ToString() ?? "1";
             SlaveIdEnd_searchTcp.Text = findParams?.ModbusArdLast.ToString() ?? "247";
-            CheckBoxTcp_searchTcp.IsChecked = findParams?.ConnectorType.HasFlag(ENConnectorType.TcpModbus) ?? true;
-            CheckBoxOverTcp_searchTcp.IsChecked = findParams?.ConnectorType.HasFlag(ENConnectorType.OverTcpModbus) ?? false;
+            CheckBoxTcp_searchTcp.IsChecked = findParams?.ConnectorType.HasFlag(ENConnectorType.TCP) ?? true;
+            CheckBoxOverTcp_searchTcp.IsChecked = findParams?.ConnectorType.HasFlag(ENConnectorType.OverTcp) ?? false;
             Timeout_searchTcp.Text = findParams?.TimeOut.ToString() ?? "100";
 
             //параметры добавления устройства по TCP
             edTimeout.Text = findParams?.TimeOut.ToString() ?? "100";
             IpAddress.Text = findParams?.IpAdr ?? "192.168.0.1";
             Port.Text = findParams?.IpPort.ToString() ?? "502";
-            IsModbusToTcp = findParams?.ConnectorType.HasFlag(ENConnectorType.TcpModbus) ?? true;
+            IsModbusToTcp = findParams?.ConnectorType.HasFlag(ENConnectorType.TCP) ?? true;
 
             //параметры подбора по COM
             var devFilter = Settings.Instance.FindSettingsCom;
@@ -336,7 +336,7 @@ namespace WinConfiguratorWPF.Views.Windows
                 // address is accepted.
                 if ((portName.Length > 0) &&
                     (_clientManager.Devices.IsContainDevWithAdr((byte)adr, (string)cbPort.SelectedValue,
-                         ENBaudRate.b0)))
+                         ENBaudRate.BS_NONE)))
                 {
                     System.Windows.MessageBox.Show(
                         "Невозможно добавление двух устройств с одинаковым адресом, подключенных к одному порту. Задайте другой адрес устройства или измените COM порт");
@@ -399,7 +399,7 @@ namespace WinConfiguratorWPF.Views.Windows
                 // these values back as its defaults.
                 Settings.Instance.FindSettings.IpAdr = IpAddress.Text;
                 Settings.Instance.FindSettings.IpPort = int.Parse(Port.Text);
-                Settings.Instance.FindSettings.ConnectorType = IsModbusToTcp ? ENConnectorType.TcpModbus : ENConnectorType.OverTcpModbus;
+                Settings.Instance.FindSettings.ConnectorType = IsModbusToTcp ? ENConnectorType.TCP : ENConnectorType.OverTcp;
                 Settings.Instance.FindSettings.TimeOut = edTimeout.Text;
                 Settings.Instance.SaveToFile();
             }
@@ -437,34 +437,34 @@ namespace WinConfiguratorWPF.Views.Windows
             if (portSettings == null) return;
             switch (portSettings.BaudRate)
             {
-                case ENBaudRate.b115200:
+                case ENBaudRate.BS_115200:
                     cbBaundRate.SelectedValue = "115200";
                     break;
-                case ENBaudRate.b76800:
+                case ENBaudRate.BS_76800:
                     cbBaundRate.SelectedValue = "76800";
                     break;
-                case ENBaudRate.b57600:
+                case ENBaudRate.BS_57600:
                     cbBaundRate.SelectedValue = "57600";
                     break;
-                case ENBaudRate.b38400:
+                case ENBaudRate.BS_38400:
                     cbBaundRate.SelectedValue = "38400";
                     break;
-                case ENBaudRate.b28800:
+                case ENBaudRate.BS_28800:
                     cbBaundRate.SelectedValue = "28800";
                     break;
-                case ENBaudRate.b19200:
+                case ENBaudRate.BS_19200:
                     cbBaundRate.SelectedValue = "19200";
                     break;
-                case ENBaudRate.b9600:
+                case ENBaudRate.BS_9600:
                     cbBaundRate.SelectedValue = "9600";
                     break;
-                case ENBaudRate.b4800:
+                case ENBaudRate.BS_4800:
                     cbBaundRate.SelectedValue = "4800";
                     break;
-                case ENBaudRate.b2400:
+                case ENBaudRate.BS_2400:
                     cbBaundRate.SelectedValue = "2400";
                     break;
-                case ENBaudRate.b1200:
+                case ENBaudRate.BS_1200:
                     cbBaundRate.SelectedValue = "1200";
                     break;
                 default:
@@ -501,8 +501,8 @@ namespace WinConfiguratorWPF.Views.Windows
 
                 if (_clientManager.ConnectToDevice((byte)adr, connParams))
                 {
-                    var newSerial = _clientManager.CommandSender.SendReadModel((byte)adr);
-                    var newModif = _clientManager.CommandSender.SendReadModification((byte)adr);
+                    var newSerial = _clientManager.CommandSender.SendReadModel((byte)adr, ENConnectorType.SerialPort);
+                    var newModif = _clientManager.CommandSender.SendReadModification((byte)adr, ENConnectorType.SerialPort);
                     var schema = FindDevSchema((byte)adr, connParams);
                     if (schema == null)
                     {
@@ -548,7 +548,7 @@ namespace WinConfiguratorWPF.Views.Windows
                 int.TryParse(SlaveId.Text, out adr);
                 _clientManager.ConnectToDevice((byte)adr, connParams);
 
-                var connType = IsModbusToTcp ? ENConnectorType.TcpModbus : ENConnectorType.OverTcpModbus;
+                var connType = IsModbusToTcp ? ENConnectorType.TCP : ENConnectorType.OverTcp;
                 int.TryParse(edTimeout.Text, out var timeout);
                 ushort newSerial = _clientManager.CommandSender.SendReadModel((byte)adr, connType, timeout);
                 ushort newModif = _clientManager.CommandSender.SendReadModification((byte)adr, connType, timeout);
@@ -606,7 +606,7 @@ namespace WinConfiguratorWPF.Views.Windows
                 // The stop command is sent to the device side only for an RTU search. The loops
                 // notice _isNeedStopFind between chunks and addresses, so a call already in
                 // progress finishes first.
-                if (IsRtuMode) _clientManager.CommandSender.SendStopFindParams(ENConnectorType.ModbusRtu);
+                if (IsRtuMode) _clientManager.CommandSender.SendStopFindParams(ENConnectorType.SerialPort);
                 _isNeedStopFind = true; bFindCorrect.Content = "Найти"; bFindCorrect.Width = 60; bFindCorrect.Margin = new Thickness(100, 0, 0, 0);
                 pbProgress.Visibility = Visibility.Hidden; pbProgress.Value = 0; OverlayGrid.Visibility = Visibility.Hidden; bAddAll.IsEnabled = true;
             }
@@ -675,7 +675,7 @@ namespace WinConfiguratorWPF.Views.Windows
 
                 Settings.Instance.FindSettings.IpAdr = IpAddress_searchTcp.Text;
                 Settings.Instance.FindSettings.IpPort = int.Parse(Port_searchTcp.Text);
-                Settings.Instance.FindSettings.ConnectorType = IsModbusToTcp ? ENConnectorType.TcpModbus : ENConnectorType.OverTcpModbus;
+                Settings.Instance.FindSettings.ConnectorType = IsModbusToTcp ? ENConnectorType.TCP : ENConnectorType.OverTcp;
                 Settings.Instance.FindSettings.TimeOut = Timeout_searchTcp.Text;
                 Settings.Instance.FindSettings.ModbusArdFirst = filter.ModbusArdFirst;
                 Settings.Instance.FindSettings.ModbusArdLast = filter.ModbusArdLast;
@@ -716,7 +716,7 @@ namespace WinConfiguratorWPF.Views.Windows
                 {
                     var baudRate = baudRates[i];
                     if (baundFilter > -1 && baundFilter != (int)baudRate) continue;
-                    if (baudRate != ENBaudRate.b0) baundsCnt++;
+                    if (baudRate != ENBaudRate.BS_NONE) baundsCnt++;
                 }
                 // The search settings are saved as a copy taken before the loop overwrites
                 // devFilter's fields chunk by chunk.
@@ -753,7 +753,7 @@ namespace WinConfiguratorWPF.Views.Windows
 
                         var baudRate = baudRates[i];
                         if (baundFilter > -1 && baundFilter != (int)baudRate) continue;
-                        if (baudRate == ENBaudRate.b0) continue;
+                        if (baudRate == ENBaudRate.BS_NONE) continue;
 
                         byte startModbusAdr = devFilter.ModbusArdFirst;
                         byte maxModbusAdr = devFilter.ModbusArdLast;
@@ -793,7 +793,7 @@ namespace WinConfiguratorWPF.Views.Windows
                             devFilter.Baud = (int)baudRate;
                             devFilter.ModbusArdFirst = (byte)modbusAdr;
                             devFilter.ModbusArdLast = stepLastModbusAdr;
-                            devFilter.ConnectorType = ENConnectorType.ModbusRtu;
+                            devFilter.ConnectorType = ENConnectorType.SerialPort;
 
                             _findParamsThread.Start(devFilter);
 
@@ -877,13 +877,13 @@ namespace WinConfiguratorWPF.Views.Windows
                         {
                             if ((bool)CheckBoxTcp_searchTcp.IsChecked)
                             {
-                                ((DevFindFilter)filter).ConnectorType |= ENConnectorType.TcpModbus;
+                                ((DevFindFilter)filter).ConnectorType |= ENConnectorType.TCP;
                                 count++;
                             }
 
                             if ((bool)CheckBoxOverTcp_searchTcp.IsChecked)
                             {
-                                ((DevFindFilter)filter).ConnectorType |= ENConnectorType.OverTcpModbus;
+                                ((DevFindFilter)filter).ConnectorType |= ENConnectorType.OverTcp;
                                 count++;
                             }
 
@@ -1023,7 +1023,7 @@ namespace WinConfiguratorWPF.Views.Windows
             // An RTU search is repeated once when the first attempt finds nothing and
             // IsFirstSearch is set. The flag is cleared so that the retry happens only once per
             // filter.
-            if (devFilter.ConnectorType == ENConnectorType.ModbusRtu)
+            if (devFilter.ConnectorType == ENConnectorType.SerialPort)
             {
                 //отсылаем команду поиска параметров
                 findRes = _clientManager.CommandSender.SendFindParams(
@@ -1041,7 +1041,7 @@ namespace WinConfiguratorWPF.Views.Windows
                     devFilter.TimeOut
                     );
 
-                if ((devFilter.ConnectorType == ENConnectorType.ModbusRtu) && (devFilter.IsFirstSearch) && ((findRes == null) || findRes.Count == 0))
+                if ((devFilter.ConnectorType == ENConnectorType.SerialPort) && (devFilter.IsFirstSearch) && ((findRes == null) || findRes.Count == 0))
                 {
                     devFilter.IsFirstSearch = false;
 
@@ -1251,7 +1251,7 @@ namespace WinConfiguratorWPF.Views.Windows
             // Each tab has its own window size, and switching tabs reloads the protocol from the
             // saved settings.
             Width = 500; Height = 500;
-            IsModbusToTcp = Settings.Instance.FindSettings?.ConnectorType.HasFlag(ENConnectorType.TcpModbus) ?? true;
+            IsModbusToTcp = Settings.Instance.FindSettings?.ConnectorType.HasFlag(ENConnectorType.TCP) ?? true;
             IsAddDeviceMode = false;
         }
 
@@ -1263,7 +1263,7 @@ namespace WinConfiguratorWPF.Views.Windows
         private void OnShowAddDevice()
         {
             Width = 420; Height = 370;
-            IsModbusToTcp = Settings.Instance.FindSettings?.ConnectorType.HasFlag(ENConnectorType.TcpModbus) ?? true;
+            IsModbusToTcp = Settings.Instance.FindSettings?.ConnectorType.HasFlag(ENConnectorType.TCP) ?? true;
             IsAddDeviceMode = true;
         }
 

@@ -63,7 +63,7 @@ namespace WinConfiguratorWPF.Views.Windows {
 
 
             // Modbus TCP is the default when no search settings are saved.
-            ToggleIsModbusToTcp.Execute(Settings.Instance.FindSettings?.ConnectorType.HasFlag(ENConnectorType.ModbusTcpClient) ?? true);
+            ToggleIsModbusToTcp.Execute(Settings.Instance.FindSettings?.ConnectorType.HasFlag(ENConnectorType.TCP) ?? true);
             ToggleIsRtuMode.Execute(true);
 
             clientManager.UpdatePortList();
@@ -105,7 +105,7 @@ namespace WinConfiguratorWPF.Views.Windows {
             IpAddress.Text = Settings.Instance.FindSettings?.IpAdr ?? "192.168.0.1";
             Port.Text = Settings.Instance.FindSettings?.IpPort.ToString() ?? "502";
 
-            IsModbusToTcp = Settings.Instance.FindSettings?.ConnectorType.HasFlag(ENConnectorType.ModbusTcpClient) ?? true;
+            IsModbusToTcp = Settings.Instance.FindSettings?.ConnectorType.HasFlag(ENConnectorType.TCP) ?? true;
 
 
             // With no saved COM settings, 19200 baud and the enum values 0 for parity and stop
@@ -232,7 +232,7 @@ namespace WinConfiguratorWPF.Views.Windows {
 
                             deviceSerial.ResponseBool = _clientManager.CommandSender.SendWriteDeviceAddress(deviceSerial.Serial,
                                                                                                      (ushort)deviceSerial.DevAdr,
-                                                                                                     ENConnectorType.PortCom, modelCode);
+                                                                                                     ENConnectorType.SerialPort, modelCode);
                             deviceSerial.Response = deviceSerial.ResponseBool ? "Да" : "Нет";
                         }
                         // Each profile is disconnected before the next one, so only one connection
@@ -314,7 +314,7 @@ namespace WinConfiguratorWPF.Views.Windows {
                             continue;
 
                         deviceSerial.ResponseBool = _clientManager.CommandSender.SendWriteDeviceAddress(deviceSerial.Serial,
-                                                                                                 (ushort)deviceSerial.DevAdr, IsModbusToTcp ? ENConnectorType.ModbusTcpClient : ENConnectorType.ModbusRtuClient, modelCode);
+                                                                                                 (ushort)deviceSerial.DevAdr, IsModbusToTcp ? ENConnectorType.TCP : ENConnectorType.OverTcp, modelCode);
                         deviceSerial.Response = deviceSerial.ResponseBool ? "Да" : "Нет";
                         // The 200 ms pause spaces out writes to the gateway between devices.
                         Thread.Sleep(200);
@@ -341,7 +341,7 @@ namespace WinConfiguratorWPF.Views.Windows {
                 if (!_isRtuMode) {
                     Settings.Instance.FindSettings.IpAdr = IpAddress.Text;
                     Settings.Instance.FindSettings.IpPort = int.Parse(Port.Text);
-                    Settings.Instance.FindSettings.ConnectorType = IsModbusToTcp ? ENConnectorType.ModbusTcpClient : ENConnectorType.ModbusRtuClient;
+                    Settings.Instance.FindSettings.ConnectorType = IsModbusToTcp ? ENConnectorType.TCP : ENConnectorType.OverTcp;
                     Settings.Instance.FindSettings.TimeOut = edTimeout.Text;
 
                     Settings.Instance.SaveToFile();
