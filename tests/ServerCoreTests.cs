@@ -48,7 +48,7 @@ namespace ConfiguratorTests
             Start("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={Line}");
             for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(Line)); i++) Thread.Sleep(50);
             var dev = Start("mono", $"{root}/build/Device/ModbusDevice.exe --tcp-port {TcpPort} --rtu-tcp-port {RtuPort} --serial-path {Line}"
-                + " --input 5=1234 --input 6=4321 --discrete 3=1 --coil 9=1");
+                + " --input 5=1234 --input 6=4321 --discrete 3=1 --coil 9=1 --holding 1=235 --holding 2=1000 --input 0=65526 --coil 0=1 --discrete 1=1");
             Assert.Equal("ready", dev.StandardOutput.ReadLine());
         }
 

@@ -310,10 +310,10 @@ namespace ConfiguratorTypes.Devices
             bool[] values = Array.Empty<bool>();
 
             if (coilType == ENCoilType.Input)
-                values = _commandSender.SendReadCoils(Address, adr, count, Schema, connType);
+                values = _commandSender.SendReadInputs(Address, adr, count, Schema, connType);
 
             if (coilType == ENCoilType.Output)
-                values = _commandSender.SendReadInputs(Address, adr, count, Schema, connType);
+                values = _commandSender.SendReadCoils(Address, adr, count, Schema, connType);
 
             if (values.Length == 0)
                 throw new Exception("ошибка чтения данных");

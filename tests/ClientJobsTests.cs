@@ -1,0 +1,190 @@
+// Работа клиента 004 от начала до конца: Device и DeviceSchema из 003 с HttpCommandSender самого клиента против ядра сервера
+// (ServerFixture) и заглушки устройства. Ссылка на проект клиента кладёт его data (settings.xml, Schemas/) в рабочий каталог
+// тестов, как в build/Client. Конструкторы ClientManager, Schemas и ConfigProject (и ConfigProject.CreateDevices) зовут
+// MessageBox, а WPF под Mono нет: их объекты создаются без конструктора, с полями, что он бы заполнил; методы — клиента.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Xml;
+using ConfiguratorTypes.Connections;
+using ConfiguratorTypes.Devices;
+using ConfiguratorTypes.Devices.Schemas;
+using WinConfiguratorWPF;
+using Xunit;
+using static ConfiguratorTypes.Connections.ENConnectorType;
+using static ConfiguratorTypes.Devices.Schemas.ENRegisterType;
+
+namespace ConfiguratorTests
+{
+    [Collection("Server")]
+    public class ClientJobsTests
+    {
+        readonly ServerFixture F;
+        readonly ClientManager Cm;
+
+        public ClientJobsTests(ServerFixture f)
+        {
+            F = f;
+            var client = typeof(ClientManager).Assembly;
+            var settings = client.GetType("WinConfiguratorWPF.Settings").GetProperty("Instance").GetValue(null);
+            Assert.Equal(ServerFixture.Url, settings.GetType().GetProperty("ServerUrl").GetValue(settings));
+            var schema = Sample.Schema();
+            Cm = Bare<ClientManager>("<CommandSender>k__BackingField", Activator.CreateInstance(client.GetType("WinConfiguratorWPF.Protocol.HttpCommandSender"), true),
+                "<Schemas>k__BackingField", Bare<Schemas>("_schemasByModel", new Dictionary<string, DeviceSchema> { [schema.Model + schema.Firmware] = schema }),
+                "<Devices>k__BackingField", new Devices());
+        }
+
+        /// <summary> Объект клиента без конструктора; поля парами имя, значение </summary>
+        static T Bare<T>(params object[] fields)
+        {
+            var o = FormatterServices.GetUninitializedObject(typeof(T));
+            for (int i = 0; i < fields.Length; i += 2)
+                typeof(T).GetField((string)fields[i], BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, fields[i + 1]);
+            return (T)o;
+        }
+
+        ConnectorParams Params(ENConnectorType t) => t == SerialPort
+            ? new ConnectorParamsSerialPort { PortName = F.Port, BaudRate = ENBaudRate.BS_9600 }
+            : (ConnectorParams)new ConnectorTcpClient(new IPEndPoint(IPAddress.Loopback, t == TCP ? F.TcpPort : F.RtuPort), t == TCP) { TimeOutModbus = 1000 };
+
+        Device Dev(ENConnectorType t) => new Device(Cm.Schemas.GetSchema("RX100"), 1, Cm.CommandSender, "RX100", Params(t));
+
+        /// <summary> Как ReconnectToDev выбирает поиск схемы по виду соединения </summary>
+        DeviceSchema Find(byte adr, ConnectorParams p) => p is ConnectorParamsSerialPort s ? Cm.FindDeviceSchema(adr, s) : Cm.FindDeviceSchema(adr, (ConnectorTcpClient)p);
+
+        /// <summary> «Прочитать всё» главного окна </summary>
+        Device Read(ENConnectorType t)
+        {
+            var dev = Dev(t);
+            Assert.True(Cm.ConnectToDevice(dev));
+            dev.ReadAllRegisterData();
+            dev.OnlineConfigToUIConfig();
+            return dev;
+        }
+
+        static uint[] Regs(Device d, DeviceConfig c, ENRegisterType type) => d.Schema.GetRegisters(type).Keys.Select(a => c.GetRegisterValue(type, a)).ToArray();
+        static bool[] Coils(Device d, DeviceConfig c, ENCoilType type) => d.Schema.GetRegisters(type).Keys.Select(a => c.GetRegisterValue(type, a)).ToArray();
+
+        [Theory, MemberData(nameof(ServerCoreTests.All), MemberType = typeof(ServerCoreTests))]
+        public void ProbeMatchesSampleSchema(ENConnectorType t) => Assert.Same(Cm.Schemas.GetSchema("RX100"), Find(1, Params(t)));
+
+        [Theory, MemberData(nameof(ServerCoreTests.All), MemberType = typeof(ServerCoreTests))]
+        public void ReadAllShowsDeviceTables(ENConnectorType t)
+        {
+            var dev = Read(t);
+            var s = Cm.CommandSender;
+            var c = dev.UiConfig;
+            Assert.Equal(s.SendReadHoldingRegisters(1, 0, 4, dev.Schema, t).Select(v => (uint)v), Regs(dev, c, Holding));
+            Assert.Equal(s.SendReadInputRegisters(1, 0, 3, dev.Schema, t).Select(v => (uint)v), Regs(dev, c, Input));
+            // Выходные катушки — таблица катушек (функция 1, пишут в неё 5/15), входные — дискретные входы (функция 2)
+            Assert.Equal(s.SendReadCoils(1, 0, 2, dev.Schema, t), Coils(dev, c, ENCoilType.Output));
+            Assert.Equal(s.SendReadInputs(1, 0, 2, dev.Schema, t), Coils(dev, c, ENCoilType.Input));
+            Assert.Equal("-1,0", c.PrintRegisterValue(dev.Schema.InputRegisters[0]));
+        }
+
+        [Theory, MemberData(nameof(ServerCoreTests.All), MemberType = typeof(ServerCoreTests))]
+        public void WriteAllReadsBack(ENConnectorType t)
+        {
+            var dev = Read(t);
+            var c = dev.UiConfig;
+            int n = (int)t;
+            bool relay = !c.GetRegisterValue(ENCoilType.Output, 1);
+            c.SetRegisterFormattedValue(Holding, 1, -1.5 - n);
+            c.SetRegisterFormattedValue(Holding, 3, 100 + n);
+            c.SetCoilVal(ENCoilType.Output, 1, relay);
+            dev.WriteAllRegisterData();
+            dev.WriteAllCoilData();
+            dev.ReadAllRegisterData();
+            Assert.Equal(new uint[] { (ushort)(-15 - 10 * n), (uint)(100 + n) }, new ushort[] { 1, 3 }.Select(a => dev.OnlineConfig.GetRegisterValue(Holding, a)));
+            Assert.Equal(relay, dev.OnlineConfig.GetRegisterValue(ENCoilType.Output, 1));
+        }
+
+        /// <summary> Как SetAdrWindow: порт открыт на адресе 0 (по TCP — заданы параметры), код модели — первый из схемы </summary>
+        bool Move(ConnectorParams p, ushort adr)
+        {
+            if (p is ConnectorParamsSerialPort s) Cm.ConnectToDevice(0, s);
+            else Cm.CommandSender.SendSetConnectorParams(p);
+            return Cm.CommandSender.SendWriteDeviceAddress(ServerFixture.Serial, adr, p.GetConnectionType(), (ushort)Cm.Schemas.GetSchema("RX100").ModelCodes.First());
+        }
+
+        [Theory, MemberData(nameof(ServerCoreTests.All), MemberType = typeof(ServerCoreTests))]
+        public void AddressChangedBySerialIsFoundThere(ENConnectorType t)
+        {
+            var p = Params(t);
+            try
+            {
+                Assert.True(Move(p, 7));
+                Assert.Equal("RX100", Find(7, p)?.Model);
+                Assert.Null(Find(1, p));
+            }
+            finally
+            {
+                Move(p, 1);
+            }
+            Assert.NotNull(Find(1, p));
+        }
+
+        [Fact]
+        public void ProjectSavesAndLoadsDevices()
+        {
+            var file = Path.GetTempFileName();
+            try
+            {
+                foreach (var t in new[] { SerialPort, OverTcp })
+                {
+                    var dev = Dev(t);
+                    dev.Name = "Котёл " + t;
+                    dev.UiConfig.SetRegisterFormattedValue(Holding, 3, 42 + (int)t);
+                    Cm.ReconnectToDev(dev);
+                    Cm.Devices.AddDevice(dev);
+                }
+                var project = Bare<ConfigProject>("_clientManager", Cm, "_deviceDescriptors", new List<DeviceProjDescriptor>());
+                project.Name = "Проект";
+                project.SaveToFile(file);
+                // Загрузка — как LoadFromFile и CreateDevices
+                var doc = new XmlDocument();
+                doc.Load(file);
+                Assert.Equal("Проект", doc.SelectSingleNode("Root/Name").InnerText);
+                var loaded = new List<Device>();
+                foreach (XmlNode node in doc.SelectNodes("Root/Devices/DeviceDescriptor"))
+                {
+                    var d = new DeviceProjDescriptor();
+                    Assert.True(d.DeserializeFromXml(node));
+                    var schema = (DeviceSchema)typeof(ConfigProject).GetMethod("FindSchema", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(project, new object[] { d });
+                    var dev = new Device(schema, d.Adr, Cm.CommandSender, d.Name, d.ConnectorTcp ?? (ConnectorParams)d.PortSettings);
+                    dev.UiConfig.LoadConfig(d.UiConfigContent);
+                    dev.ExecOnLoadUserMethod();
+                    if (d.IsCanConnect) Cm.ReconnectToDev(dev);
+                    loaded.Add(dev);
+                }
+                Func<Device, string> show = d => $"{d.Name} {d.Address} {d.GetConnectionType()} {d.UiConfig.GetRegisterValue(Holding, 3)} {d.IsOnline}";
+                Assert.Equal(new[] { SerialPort, OverTcp }.Select(t => $"Котёл {t} 1 {t} {42 + (int)t} True"), loaded.Select(show));
+                Assert.All(loaded.Zip(Cm.Devices.List, (a, b) => a.ConnectorParams.IsEqual(b.ConnectorParams)), Assert.True);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void DebugScriptRunsSchemaMethodsOnDevice()
+        {
+            var dev = Read(TCP);
+            Cm.ReconnectToDev(dev);
+            // Как DebugWindow: Calculation над UiConfig, сперва методы onload, затем текст скрипта
+            var methods = dev.Schema.CalculationMethods.ToList();
+            var calc = new Calculation(dev, dev.UiConfig, methods, false);
+            foreach (var m in methods.Where(m => m.MethodType == ENCalculationMethodType.OnLoad))
+                calc.Execute($"ch.execUserMethod('{m.Name}')");
+            Assert.Equal(-50, calc.Execute("ch.getVar('minSetpoint')"));
+            Assert.Equal(dev.UiConfig.GetRegisterFormattedValue(Holding, 1), calc.Execute("ch.um('limits')[0]"));
+            Assert.Equal(true, calc.Execute("ch.writeValToDev(3, 321)"));
+            Assert.Equal(321u, calc.Execute("ch.readValFromDev(3, 'h')"));
+        }
+    }
+}
