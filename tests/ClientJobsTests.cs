@@ -47,11 +47,7 @@ namespace ConfiguratorTests
             return (T)o;
         }
 
-        ConnectorParams Params(ENConnectorType t) => t == SerialPort
-            ? new ConnectorParamsSerialPort { PortName = F.Port, BaudRate = ENBaudRate.BS_9600 }
-            : (ConnectorParams)new ConnectorTcpClient(new IPEndPoint(IPAddress.Loopback, t == TCP ? F.TcpPort : F.RtuPort), t == TCP) { TimeOutModbus = 1000 };
-
-        Device Dev(ENConnectorType t) => new Device(Cm.Schemas.GetSchema("RX100"), 1, Cm.CommandSender, "RX100", Params(t));
+        Device Dev(ENConnectorType t) => new Device(Cm.Schemas.GetSchema("RX100"), 1, Cm.CommandSender, "RX100", F.Params(t));
 
         /// <summary> Как ReconnectToDev выбирает поиск схемы по виду соединения </summary>
         DeviceSchema Find(byte adr, ConnectorParams p) => p is ConnectorParamsSerialPort s ? Cm.FindDeviceSchema(adr, s) : Cm.FindDeviceSchema(adr, (ConnectorTcpClient)p);
@@ -70,7 +66,7 @@ namespace ConfiguratorTests
         static bool[] Coils(Device d, DeviceConfig c, ENCoilType type) => d.Schema.GetRegisters(type).Keys.Select(a => c.GetRegisterValue(type, a)).ToArray();
 
         [Theory, MemberData(nameof(ServerCoreTests.All), MemberType = typeof(ServerCoreTests))]
-        public void ProbeMatchesSampleSchema(ENConnectorType t) => Assert.Same(Cm.Schemas.GetSchema("RX100"), Find(1, Params(t)));
+        public void ProbeMatchesSampleSchema(ENConnectorType t) => Assert.Same(Cm.Schemas.GetSchema("RX100"), Find(1, F.Params(t)));
 
         [Theory, MemberData(nameof(ServerCoreTests.All), MemberType = typeof(ServerCoreTests))]
         public void ReadAllShowsDeviceTables(ENConnectorType t)
@@ -114,7 +110,7 @@ namespace ConfiguratorTests
         [Theory, MemberData(nameof(ServerCoreTests.All), MemberType = typeof(ServerCoreTests))]
         public void AddressChangedBySerialIsFoundThere(ENConnectorType t)
         {
-            var p = Params(t);
+            var p = F.Params(t);
             try
             {
                 Assert.True(Move(p, 7));

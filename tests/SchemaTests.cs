@@ -8,10 +8,10 @@ using Xunit;
 
 namespace ConfiguratorTests
 {
-    /// <summary> Образец схемы клиента (client/Schemas/RX100.xml) и устройство на ней без сервера. </summary>
+    /// <summary> Образец схемы клиента (Schemas/RX100.xml, из data клиента) и устройство на ней без сервера. </summary>
     internal static class Sample
     {
-        public static readonly string SchemaPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "client", "Schemas", "RX100.xml");
+        public static readonly string SchemaPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Schemas", "RX100.xml");
 
         public static DeviceSchema Schema() => new DeviceSchema(SchemaPath);
 

@@ -76,6 +76,11 @@ namespace ConfiguratorTests
             File.Delete(Line);
         }
 
+        /// <summary> Параметры подключения к заглушке на транспорте t </summary>
+        public ConnectorParams Params(ENConnectorType t) => t == SerialPort
+            ? new ConnectorParamsSerialPort { PortName = Port, BaudRate = ENBaudRate.BS_9600 }
+            : (ConnectorParams)new ConnectorTcpClient(new IPEndPoint(IPAddress.Loopback, t == TCP ? TcpPort : RtuPort), t == TCP) { TimeOutModbus = 1000 };
+
         /// <summary> Как HttpCommandSender клиента: XML команды в UTF-8 POST-ом на адрес сервера; from — другой адрес клиента </summary>
         public static CommandResult Post(Command cmd, string from = null, int timeout = 30000)
         {
@@ -127,13 +132,9 @@ namespace ConfiguratorTests
 
         static string Vals<T>(params T[] v) where T : struct => XMLSerializer.Serialize(new DataWrapper<T>(v));
 
-        ConnectorParams Params(ENConnectorType t) => t == SerialPort
-            ? new ConnectorParamsSerialPort { PortName = F.Port, BaudRate = ENBaudRate.BS_9600 }
-            : (ConnectorParams)new ConnectorTcpClient(new IPEndPoint(IPAddress.Loopback, t == TCP ? F.TcpPort : F.RtuPort), t == TCP) { TimeOutModbus = 1000 };
-
         void SetParams(ENConnectorType t)
         {
-            var p = Params(t);
+            var p = F.Params(t);
             var cmd = Commands.CreateCommand("setConnectorParams", p.GetConnectionType());
             cmd.Arguments.Add("param", p is ConnectorParamsSerialPort s ? XMLSerializer.Serialize(s) : XMLSerializer.Serialize((ConnectorTcpClient)p));
             Assert.True(ServerFixture.Post(cmd).IsSuccess);
@@ -162,11 +163,11 @@ namespace ConfiguratorTests
             Assert.True(r.IsSuccess);
             Assert.Equal(t.ToString(), r.Arguments["type"]);
             if (t == SerialPort)
-                Assert.True(Params(t).IsEqual(XMLSerializer.Deserialize<ConnectorParamsSerialPort>(r.Arguments["param"])));
+                Assert.True(F.Params(t).IsEqual(XMLSerializer.Deserialize<ConnectorParamsSerialPort>(r.Arguments["param"])));
             else
             {
                 var p = XMLSerializer.Deserialize<ConnectorTcpClient>(r.Arguments["param"]);
-                Assert.True(Params(t).IsEqual(p));
+                Assert.True(F.Params(t).IsEqual(p));
                 Assert.Equal(1000, p.TimeOutModbus);
             }
         }
