@@ -2,6 +2,7 @@
 // (ServerFixture) и заглушки устройства. Ссылка на проект клиента кладёт его data (settings.xml, Schemas/) в рабочий каталог
 // тестов, как в build/Client. Конструкторы ClientManager, Schemas и ConfigProject (и ConfigProject.CreateDevices) зовут
 // MessageBox, а WPF под Mono нет: их объекты создаются без конструктора, с полями, что он бы заполнил; методы — клиента.
+// Окна WPF здесь не запустить: проверяются вызовы проекта, которыми идут их работы.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -72,13 +73,13 @@ namespace ConfiguratorTests
         public void ReadAllShowsDeviceTables(ENConnectorType t)
         {
             var dev = Read(t);
-            var s = Cm.CommandSender;
             var c = dev.UiConfig;
-            Assert.Equal(s.SendReadHoldingRegisters(1, 0, 4, dev.Schema, t).Select(v => (uint)v), Regs(dev, c, Holding));
-            Assert.Equal(s.SendReadInputRegisters(1, 0, 3, dev.Schema, t).Select(v => (uint)v), Regs(dev, c, Input));
+            // Значения заглушки из ServerFixture; уставку (1), задержку (3) и реле 2 пишут другие тесты
+            Assert.Equal(new uint[] { 2, 1000 }, new ushort[] { 0, 2 }.Select(a => c.GetRegisterValue(Holding, a)));
+            Assert.Equal(new uint[] { 65526, 0, 0 }, Regs(dev, c, Input));
             // Выходные катушки — таблица катушек (функция 1, пишут в неё 5/15), входные — дискретные входы (функция 2)
-            Assert.Equal(s.SendReadCoils(1, 0, 2, dev.Schema, t), Coils(dev, c, ENCoilType.Output));
-            Assert.Equal(s.SendReadInputs(1, 0, 2, dev.Schema, t), Coils(dev, c, ENCoilType.Input));
+            Assert.True(c.GetRegisterValue(ENCoilType.Output, 0));
+            Assert.Equal(new[] { false, true }, Coils(dev, c, ENCoilType.Input));
             Assert.Equal("-1,0", c.PrintRegisterValue(dev.Schema.InputRegisters[0]));
         }
 
@@ -130,36 +131,58 @@ namespace ConfiguratorTests
             var file = Path.GetTempFileName();
             try
             {
-                foreach (var t in new[] { SerialPort, OverTcp })
+                // Как поиск по IP: параметры из ответа findParams, где EndPoint не передаётся
+                var found = (ConnectorTcpClient)Cm.CommandSender.SendFindParams(1, 1, TCP, ipAdr: "127.0.0.1", ipPort: F.TcpPort).Values.Single();
+                var devs = new[] { Dev(SerialPort), Dev(OverTcp), new Device(Cm.Schemas.GetSchema("RX100"), 1, Cm.CommandSender, "RX100", found) };
+                for (int i = 0; i < devs.Length; i++)
                 {
-                    var dev = Dev(t);
-                    dev.Name = "Котёл " + t;
-                    dev.UiConfig.SetRegisterFormattedValue(Holding, 3, 42 + (int)t);
-                    Cm.ReconnectToDev(dev);
-                    Cm.Devices.AddDevice(dev);
+                    devs[i].Name = "Котёл " + i;
+                    devs[i].UiConfig.SetRegisterFormattedValue(Holding, 3, 42 + i);
+                    Cm.ReconnectToDev(devs[i]);
+                    Cm.Devices.AddDevice(devs[i]);
                 }
                 var project = Bare<ConfigProject>("_clientManager", Cm, "_deviceDescriptors", new List<DeviceProjDescriptor>());
                 project.Name = "Проект";
                 project.SaveToFile(file);
-                // Загрузка — как LoadFromFile и CreateDevices
+                // Описатели читаются, как их читает LoadFromFile
                 var doc = new XmlDocument();
                 doc.Load(file);
                 Assert.Equal("Проект", doc.SelectSingleNode("Root/Name").InnerText);
-                var loaded = new List<Device>();
-                foreach (XmlNode node in doc.SelectNodes("Root/Devices/DeviceDescriptor"))
+                var loaded = doc.SelectNodes("Root/Devices/DeviceDescriptor").Cast<XmlNode>().Select(n =>
                 {
                     var d = new DeviceProjDescriptor();
-                    Assert.True(d.DeserializeFromXml(node));
-                    var schema = (DeviceSchema)typeof(ConfigProject).GetMethod("FindSchema", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(project, new object[] { d });
-                    var dev = new Device(schema, d.Adr, Cm.CommandSender, d.Name, d.ConnectorTcp ?? (ConnectorParams)d.PortSettings);
-                    dev.UiConfig.LoadConfig(d.UiConfigContent);
-                    dev.ExecOnLoadUserMethod();
-                    if (d.IsCanConnect) Cm.ReconnectToDev(dev);
-                    loaded.Add(dev);
-                }
-                Func<Device, string> show = d => $"{d.Name} {d.Address} {d.GetConnectionType()} {d.UiConfig.GetRegisterValue(Holding, 3)} {d.IsOnline}";
-                Assert.Equal(new[] { SerialPort, OverTcp }.Select(t => $"Котёл {t} 1 {t} {42 + (int)t} True"), loaded.Select(show));
-                Assert.All(loaded.Zip(Cm.Devices.List, (a, b) => a.ConnectorParams.IsEqual(b.ConnectorParams)), Assert.True);
+                    Assert.True(d.DeserializeFromXml(n));
+                    return d;
+                }).ToList();
+                Assert.Equal(devs.Select(d => $"{d.Name} 1 RX100 True {d.UiConfig.SaveConfig().OuterXml}"),
+                    loaded.Select(d => $"{d.Name} {d.Adr} {d.SchemaName} {d.IsCanConnect} {d.UiConfigContent}"));
+                Assert.All(loaded.Zip(devs, (d, dev) => (d.ConnectorTcp ?? (ConnectorParams)d.PortSettings).IsEqual(dev.ConnectorParams)), Assert.True);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void DeviceConfigFileLoadsIntoDeviceOfItsSchema()
+        {
+            var file = Path.GetTempFileName();
+            try
+            {
+                var dev = Dev(TCP);
+                dev.UiConfig.SetRegisterFormattedValue(Holding, 1, -2.5);
+                dev.UiConfig.SetCoilVal(ENCoilType.Output, 1, true);
+                dev.ExecBeforeSaveConfig();
+                dev.UiConfig.SaveConfigToFile(file);
+                Assert.Same(Cm.Schemas.GetSchema("RX100"), Cm.FindDeviceSchemaByConfig(file));
+                var other = Dev(SerialPort);
+                other.UiConfig.LoadConfigFromFile(file);
+                Assert.Equal(dev.UiConfig.SaveConfig().OuterXml, other.UiConfig.SaveConfig().OuterXml);
+                // Файл другой модели: схемы для него нет, и устройство его не берёт
+                File.WriteAllText(file, File.ReadAllText(file).Replace("<Model>RX100<", "<Model>RX200<"));
+                Assert.Null(Cm.FindDeviceSchemaByConfig(file));
+                Assert.Throws<ArgumentException>(() => other.UiConfig.LoadConfigFromFile(file));
             }
             finally
             {

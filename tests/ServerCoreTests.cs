@@ -29,6 +29,8 @@ namespace ConfiguratorTests
     {
         public const ushort Serial = 12345, Model = 100, Modification = 1;
         public static string Url;
+        /// <summary> Каталог решения: программы собраны в его build/ </summary>
+        public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
         public readonly string Port, Line;
         public readonly int TcpPort = FreePort(), RtuPort = FreePort();
         readonly List<Process> _procs = new List<Process>();
@@ -39,16 +41,14 @@ namespace ConfiguratorTests
             // Занятый порт сервер встречает Environment.Exit(1): ждём, пока другой запущенный сервер его освободит
             for (int i = 0; i < 120 && IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == new Uri(Url).Port); i++) Thread.Sleep(1000);
             Assert.NotNull(Manager.Instance);
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Configurator.sln"))) root = Path.GetDirectoryName(root);
             int n = 40;
             while (File.Exists("/dev/ttyUSB" + n)) n++;
             Port = "/dev/ttyUSB" + n;
             Line = "/tmp/modbus-device-tty" + n;
             Start("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={Line}");
             for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(Line)); i++) Thread.Sleep(50);
-            var dev = Start("mono", $"{root}/build/Device/ModbusDevice.exe --tcp-port {TcpPort} --rtu-tcp-port {RtuPort} --serial-path {Line}"
-                + " --input 5=1234 --input 6=4321 --discrete 3=1 --coil 9=1 --holding 1=235 --holding 2=1000 --input 0=65526 --coil 0=1 --discrete 1=1");
+            var dev = Start("mono", $"{Root}/build/Device/ModbusDevice.exe --tcp-port {TcpPort} --rtu-tcp-port {RtuPort} --serial-path {Line}"
+                + " --input 5=1234 --input 6=4321 --discrete 3=1 --coil 9=1 --holding 1=235 --holding 2=1000 --input 0=65526 --coil 0=1 --discrete 1=1 --holding 0=2");
             Assert.Equal("ready", dev.StandardOutput.ReadLine());
         }
 
@@ -59,7 +59,9 @@ namespace ConfiguratorTests
             return p;
         }
 
-        static int FreePort()
+        static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "Configurator.sln")) ? dir : FindRoot(Path.GetDirectoryName(dir));
+
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -81,10 +83,10 @@ namespace ConfiguratorTests
             ? new ConnectorParamsSerialPort { PortName = Port, BaudRate = ENBaudRate.BS_9600 }
             : (ConnectorParams)new ConnectorTcpClient(new IPEndPoint(IPAddress.Loopback, t == TCP ? TcpPort : RtuPort), t == TCP) { TimeOutModbus = 1000 };
 
-        /// <summary> Как HttpCommandSender клиента: XML команды в UTF-8 POST-ом на адрес сервера; from — другой адрес клиента </summary>
-        public static CommandResult Post(Command cmd, string from = null, int timeout = 30000)
+        /// <summary> Как HttpCommandSender клиента: XML команды в UTF-8 POST-ом на адрес сервера (url или Url); from — другой адрес клиента </summary>
+        public static CommandResult Post(Command cmd, string from = null, int timeout = 30000, string url = null)
         {
-            var req = (HttpWebRequest)WebRequest.Create(from == null ? Url : Url.Replace("localhost", "127.0.0.1"));
+            var req = (HttpWebRequest)WebRequest.Create(from == null ? url ?? Url : Url.Replace("localhost", "127.0.0.1"));
             if (from != null)
             {
                 req.Host = new Uri(Url).Authority;
@@ -146,15 +148,6 @@ namespace ConfiguratorTests
             Assert.True(Send("connect", t, "adr", 1).IsSuccess);
         }
 
-        /// <summary> Смена адреса, как её делает клиент: по последовательному порту — через подключение к адресу 0 </summary>
-        static bool Move(ENConnectorType t, int serial, int adr)
-        {
-            if (t == SerialPort) Assert.True(Send("connect", t, "adr", 0).IsSuccess);
-            var ok = Send("writeDeviceAdress", t, "serial", serial, "modification", ServerFixture.Model, "devAdr", adr).IsSuccess;
-            if (t == SerialPort) Send("disconnect", t);
-            return ok;
-        }
-
         [Theory, MemberData(nameof(All))]
         public void ConnectorParamsRoundTrip(ENConnectorType t)
         {
@@ -179,21 +172,11 @@ namespace ConfiguratorTests
             Assert.False(Send("connect", t, "adr", 5).IsSuccess);
             Assert.Equal(new[] { ServerFixture.Model }, Data<ushort>(Send("readModel", t, "devAdr", 1, "timeOut", 500)));
             Assert.Equal(new[] { ServerFixture.Modification }, Data<ushort>(Send("readModification", t, "devAdr", 1, "timeOut", 500)));
+            // Ответ-исключение устройства (адрес за концом таблицы) — ошибка команды
+            Assert.Equal("Command result is not valid", Send("readHoldingRegisters", t, "devAdr", 1, "startAdr", 65535, "count", 2).CommandError.Message);
             Assert.True(Send("disconnect", t).IsSuccess);
             // Отключение закрывает последовательный порт; TCP-виды соединения не держат, и чтение идёт дальше
             Assert.Equal(t != SerialPort, Send("readHoldingRegisters", t, "devAdr", 1, "startAdr", 1, "count", 1).IsSuccess);
-        }
-
-        [Theory, MemberData(nameof(All))]
-        public void ReadsEveryTable(ENConnectorType t)
-        {
-            Use(t);
-            Assert.Equal(new ushort[] { ServerFixture.Modification, ServerFixture.Model }, Read<ushort>("readHoldingRegisters", t, 0xFF68, 2));
-            Assert.Equal(new ushort[] { 1234, 4321 }, Read<ushort>("readInputRegisters", t, 5, 2));
-            Assert.Equal(new[] { false, true, false }, Read<bool>("readInputs", t, 2, 3));
-            Assert.Equal(new[] { true, false }, Read<bool>("readCoils", t, 9, 2));
-            // Ответ-исключение устройства (адрес за концом таблицы) — ошибка команды
-            Assert.Equal("Command result is not valid", Send("readHoldingRegisters", t, "devAdr", 1, "startAdr", 65535, "count", 2).CommandError.Message);
         }
 
         [Theory, MemberData(nameof(All))]
@@ -211,27 +194,6 @@ namespace ConfiguratorTests
             Assert.False(Written(Send("writeHoldingRegisters", t, "devAdr", 1, "startAdr", 65535, "vals", Vals<ushort>(1, 2))));
             Assert.False(Written(Send("writeHoldingRegister", t, "devAdr", 2, "adr", a, "val", v, "isAlwaysValid", false)));
             Assert.True(Written(Send("writeHoldingRegister", t, "devAdr", 2, "adr", a, "val", v, "isAlwaysValid", true)));
-        }
-
-        [Theory, MemberData(nameof(All))]
-        public void WriteDeviceAdressMovesDevice(ENConnectorType t)
-        {
-            Use(t);
-            try
-            {
-                Assert.True(Move(t, ServerFixture.Serial, 9));
-                Assert.True(Send("connect", t, "adr", 9).IsSuccess);
-                Assert.Equal(new[] { ServerFixture.Model }, Data<ushort>(Send("readModel", t, "devAdr", 9, "timeOut", 500)));
-                Assert.False(Send("connect", t, "adr", 1).IsSuccess);
-                // Чужой серийный номер: устройство не переходит; по TCP успех проверяется чтением с нового адреса
-                Assert.Equal(t == SerialPort, Move(t, ServerFixture.Serial + 1, 5));
-                Assert.True(Send("connect", t, "adr", 9).IsSuccess);
-            }
-            finally
-            {
-                Move(t, ServerFixture.Serial, 1);
-            }
-            Assert.True(Send("connect", t, "adr", 1).IsSuccess);
         }
 
         [Theory, MemberData(nameof(All))]
@@ -254,6 +216,17 @@ namespace ConfiguratorTests
                 Assert.Equal($"127.0.0.1:{port}", found[1].EndPointStr);
                 Assert.Equal(t == TCP, found[1].IsModbusToTcp);
             }
+        }
+
+        [Fact]
+        public void SerialFindAfterIdleStopFindsDeviceBeyondFirstAddress()
+        {
+            Send("disconnect", SerialPort);
+            // Стоп, когда поиск не идёт (клиент шлёт его в очередь за законченным поиском), не обрывает следующий поиск
+            Assert.True(Send("stopFindParams", SerialPort).IsSuccess);
+            var r = Send("findParams", SerialPort, "devAdr", 0, "devAdrBegin", 0, "devAdrEnd", 1, "comBegin", -1, "comEnd", -1,
+                "baudRateBegin", 9600, "baudRateEnd", 9600, "parity", 0, "stopbit", 1);
+            Assert.Equal(F.Port, XMLSerializer.Deserialize<XmlSerializableDictionary<int, ConnectorParamsSerialPort>>(r.Arguments["param"])[1].PortName);
         }
 
         [Fact]

@@ -198,7 +198,7 @@ namespace WinConfiguratorWPF
                 retVal.AppendChild(connTcp);
                 
                 XmlElement key2 = xDoc.CreateElement("EndPoint");
-                key2.InnerText = ConnectorTcp.EndPoint.ToString() ?? ConnectorTcp.EndPointStr;
+                key2.InnerText = ConnectorTcp.EndPoint?.ToString() ?? ConnectorTcp.EndPointStr;
                 connTcp.AppendChild(key2);
 
                 key2 = xDoc.CreateElement("IsModbusToTcp");

@@ -181,7 +181,7 @@ namespace WinConfiguratorWPF
     public enum ENMessageType { Success, Info, Warn, Error }
 
     /// <summary>
-    /// Режим вывода сообщений: Row - только последнее
+    /// Режим вывода сообщений: Row - только последнее, List - история
     /// </summary>
-    public enum ENLogType { Row }
+    public enum ENLogType { Row, List }
 }

@@ -51,7 +51,10 @@ namespace Configurator.Protocol
             Listen();
         }
 
-        public IReadOnlyDictionary<IPAddress, DateTime> Clients => _clients;
+        /// <summary>
+        /// Копия списка клиентов: ProcessRequest пишет в него из пула потоков
+        /// </summary>
+        public IReadOnlyDictionary<IPAddress, DateTime> Clients { get { lock (_syncObj) return new Dictionary<IPAddress, DateTime>(_clients); } }
 
         public void StopListen()
         {

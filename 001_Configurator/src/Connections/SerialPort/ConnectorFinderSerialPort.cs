@@ -30,6 +30,8 @@ namespace Configurator.Connections.SerialPort
             where TModbus:Modbus<TData>, new()
             where TData:struct
         {
+            // Стоп, пришедший после конца прошлого поиска, к этому поиску не относится
+            _isNeedStop = false;
             var ret = new XmlSerializableDictionary<int, ConnectorParamsSerialPort>();
             var connector = new ConnectorParamsSerialPort();
             foreach (string s in System.IO.Ports.SerialPort.GetPortNames())
@@ -118,8 +120,8 @@ namespace Configurator.Connections.SerialPort
                                     
                                 }
 
-                                // The stop flag is checked after each address and cleared on exit,
-                                // so the next scan starts fresh.
+                                // The stop flag is checked after each address; it is cleared when
+                                // a scan starts, so a stop sent while no scan runs is dropped.
                                 if (_isNeedStop)
                                 {
                                     _isNeedStop = false;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Threading;
 using ConfiguratorTypes.Connections;
 using ConfiguratorTypes.Devices;
@@ -21,6 +22,7 @@ namespace WinConfiguratorWPF.Views.Windows
     public partial class MainWindow : MetroWindow
     {
         private const string PROJECT_FILTER = "Проект (*.xml)|*.xml|Все файлы (*.*)|*.*";
+        private const string CONFIG_FILTER = "Конфигурация устройства (*.xml)|*.xml|Все файлы (*.*)|*.*";
 
         private ClientManager _clientManager;
         private GUIMessager _messager;
@@ -71,6 +73,9 @@ namespace WinConfiguratorWPF.Views.Windows
             Settings.Instance.SaveToFile();
         }
 
+        private void tbStatus_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) =>
+            _messager?.changeLogType(_messager.logType == ENLogType.Row ? ENLogType.List : ENLogType.Row);
+
         private void ShowOwned(Window window)
         {
             window.Owner = this;
@@ -111,6 +116,17 @@ namespace WinConfiguratorWPF.Views.Windows
         }
 
         #region Устройства
+
+        /// <summary>
+        /// Выбранное устройство показывает свой UiConfig; живое обновление прежнего устройства прекращается
+        /// </summary>
+        private void lbDevices_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var dev = SelectedDevice;
+            if (dev == null || dev == _shownDevice || !CheckPool()) return;
+            miLive.IsChecked = false;
+            ShowRegisters(dev);
+        }
 
         private void miAddDevice_Click(object sender, RoutedEventArgs e) => AddDevices(0);
 
@@ -157,7 +173,10 @@ namespace WinConfiguratorWPF.Views.Windows
             if (dev == null) return;
             _clientManager.Devices.DelDevice(dev);
             if (dev == _shownDevice)
+            {
+                miLive.IsChecked = false;
                 ClearRegisters();
+            }
             RefreshDevices();
         }
 
@@ -182,29 +201,74 @@ namespace WinConfiguratorWPF.Views.Windows
             var dev = _shownDevice;
             if (dev == null)
             {
-                _messager.warn("Сначала прочитайте устройство", "Запись");
+                _messager.warn("Не выбрано устройство", "Запись");
                 return;
             }
             if (Run("Запись", () =>
                 {
-                    // Введённые значения переносим в UiConfig
-                    foreach (var reg in dev.Schema.HoldingRegisters.Values)
-                    {
-                        var tb = _uiPool.FindTextBox(reg, EColType.Value);
-                        if (tb != null && !tb.IsReadOnly)
-                            dev.UiConfig.SetRegisterFormattedValue(ENRegisterType.Holding, reg.Adr, double.Parse(tb.Text));
-                    }
-                    foreach (var coil in dev.Schema.OutputCoils.Values)
-                    {
-                        if (_uiPool.FindComboBox(coil, EColType.Value)?.SelectedItem is bool val)
-                            dev.UiConfig.SetCoilVal(ENCoilType.Output, coil.Adr, val);
-                    }
+                    ApplyEnteredValues(dev);
                     if (!_clientManager.ConnectToDevice(dev))
                         throw new Exception("Не удалось подключиться к устройству");
                     dev.WriteAllRegisterData();
                     dev.WriteAllCoilData();
                 }))
                 _messager.success("Данные записаны", "Запись");
+        }
+
+        /// <summary>
+        /// Введённые в таблицу значения переносим в UiConfig показанного устройства
+        /// </summary>
+        private void ApplyEnteredValues(Device dev)
+        {
+            if (dev != _shownDevice) return;
+            foreach (var reg in dev.Schema.HoldingRegisters.Values)
+            {
+                var tb = _uiPool.FindTextBox(reg, EColType.Value);
+                if (tb != null && !tb.IsReadOnly)
+                    dev.UiConfig.SetRegisterFormattedValue(ENRegisterType.Holding, reg.Adr, double.Parse(tb.Text));
+            }
+            foreach (var coil in dev.Schema.OutputCoils.Values)
+            {
+                if (_uiPool.FindComboBox(coil, EColType.Value)?.SelectedItem is bool val)
+                    dev.UiConfig.SetCoilVal(ENCoilType.Output, coil.Adr, val);
+            }
+        }
+
+        private void miSaveConfig_Click(object sender, RoutedEventArgs e)
+        {
+            var dev = GetSelectedDevice();
+            if (dev == null) return;
+            var dialog = new SaveFileDialog { Filter = CONFIG_FILTER };
+            if (dialog.ShowDialog(this) != true) return;
+            if (Run("Конфигурация", () =>
+                {
+                    ApplyEnteredValues(dev);
+                    dev.ExecBeforeSaveConfig();
+                    dev.UiConfig.SaveConfigToFile(dialog.FileName);
+                }))
+                _messager.success("Конфигурация сохранена: " + dialog.FileName, "Конфигурация");
+        }
+
+        /// <summary>
+        /// Конфигурация из файла в UiConfig выбранного устройства: схема файла должна быть схемой устройства
+        /// </summary>
+        private void miOpenConfig_Click(object sender, RoutedEventArgs e)
+        {
+            var dev = GetSelectedDevice();
+            if (dev == null || !CheckPool()) return;
+            var dialog = new OpenFileDialog { Filter = CONFIG_FILTER };
+            if (dialog.ShowDialog(this) != true) return;
+            if (Run("Конфигурация", () =>
+                {
+                    // Устройство держит копию схемы: сравниваем модель
+                    if (_clientManager.FindDeviceSchemaByConfig(dialog.FileName)?.Model != dev.Schema.Model)
+                        throw new Exception("Конфигурация не для модели " + dev.Schema.Model);
+                    miLive.IsChecked = false;
+                    dev.UiConfig.LoadConfigFromFile(dialog.FileName);
+                    dev.ExecOnLoadUserMethod();
+                    ShowRegisters(dev);
+                }))
+                _messager.success("Конфигурация загружена: " + dialog.FileName, "Конфигурация");
         }
 
         private void miLive_Checked(object sender, RoutedEventArgs e)
@@ -304,6 +368,7 @@ namespace WinConfiguratorWPF.Views.Windows
 
         private void miNewProject_Click(object sender, RoutedEventArgs e)
         {
+            miLive.IsChecked = false;
             _clientManager.Devices.DelAllDevices();
             ClearRegisters();
             RefreshDevices();
@@ -314,6 +379,7 @@ namespace WinConfiguratorWPF.Views.Windows
         {
             var dialog = new OpenFileDialog { Filter = PROJECT_FILTER };
             if (dialog.ShowDialog(this) != true) return;
+            miLive.IsChecked = false;
             _clientManager.Devices.DelAllDevices();
             ClearRegisters();
             if (Run("Проект", () => ConfigProject.LoadFromFile(_clientManager, dialog.FileName)))

@@ -170,6 +170,7 @@ namespace WinConfiguratorWPF.Views.Windows
             }
 
             cbDev.SelectedIndex = 0;
+            TcpDevice.SelectedIndex = 0;
 
             var portsNames = _clientManager.PortsNames;
 
@@ -950,6 +951,7 @@ namespace WinConfiguratorWPF.Views.Windows
                             foreach (var pair in _devices)
                             {
                                 var connectorTcp = (ConnectorTcpClient)pair.Value;
+                                connectorTcp.EndPoint = ConnectorTcpClient.GetEndPoint(connectorTcp.EndPointStr);
 
                                 var devForAdd = new DeviceForAddDescriptor
                                 {
