@@ -46,15 +46,18 @@ namespace ConfiguratorTests
             Port = "/dev/ttyUSB" + n;
             Line = "/tmp/modbus-device-tty" + n;
             Start("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={Line}");
-            for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(Line)); i++) Thread.Sleep(50);
+            for (int i = 0; i < 400 && !(File.Exists(Port) && File.Exists(Line)); i++) Thread.Sleep(50);
+            Assert.True(File.Exists(Port) && File.Exists(Line), "socat не создал " + Port + " и " + Line);
             var dev = Start("mono", $"{Root}/build/Device/ModbusDevice.exe --tcp-port {TcpPort} --rtu-tcp-port {RtuPort} --serial-path {Line}"
                 + " --input 5=1234 --input 6=4321 --discrete 3=1 --coil 9=1 --holding 1=235 --holding 2=1000 --input 0=65526 --coil 0=1 --discrete 1=1 --holding 0=2");
-            Assert.Equal("ready", dev.StandardOutput.ReadLine());
+            // Заглушка не запустилась: её stderr — в сообщении
+            var ready = dev.StandardOutput.ReadLine();
+            Assert.True(ready == "ready", ready ?? dev.StandardError.ReadToEnd());
         }
 
         Process Start(string file, string args)
         {
-            var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true });
+            var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             _procs.Add(p);
             return p;
         }
