@@ -124,6 +124,8 @@ namespace WinConfiguratorWPF.Views.Windows
         {
             var dev = SelectedDevice;
             if (dev == null || dev == _shownDevice || !CheckPool()) return;
+            // Введённое в таблицу остаётся в UiConfig прежнего устройства
+            Run("Устройства", () => ApplyEnteredValues(_shownDevice));
             miLive.IsChecked = false;
             ShowRegisters(dev);
         }
@@ -220,7 +222,7 @@ namespace WinConfiguratorWPF.Views.Windows
         /// </summary>
         private void ApplyEnteredValues(Device dev)
         {
-            if (dev != _shownDevice) return;
+            if (dev == null || dev != _shownDevice) return;
             foreach (var reg in dev.Schema.HoldingRegisters.Values)
             {
                 var tb = _uiPool.FindTextBox(reg, EColType.Value);
@@ -392,8 +394,12 @@ namespace WinConfiguratorWPF.Views.Windows
             var dialog = new SaveFileDialog { Filter = PROJECT_FILTER };
             if (dialog.ShowDialog(this) != true) return;
             // Пустой список описателей: SaveToFile собирает их из текущих устройств
-            if (Run("Проект", () => new ConfigProject(_clientManager, dialog.FileName,
-                    Path.GetFileNameWithoutExtension(dialog.FileName), new List<DeviceProjDescriptor>()).SaveToFile()))
+            if (Run("Проект", () =>
+                {
+                    ApplyEnteredValues(_shownDevice);
+                    new ConfigProject(_clientManager, dialog.FileName,
+                        Path.GetFileNameWithoutExtension(dialog.FileName), new List<DeviceProjDescriptor>()).SaveToFile();
+                }))
                 _messager.success("Проект сохранён: " + dialog.FileName, "Проект");
         }
 
