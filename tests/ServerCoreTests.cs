@@ -206,6 +206,7 @@ namespace ConfiguratorTests
             var port = t == TCP ? F.TcpPort : F.RtuPort;
             var r = Send("findParams", t, "devAdr", 1, "devAdrBegin", 1, "devAdrEnd", 2, "ipAdr", "127.0.0.1", "ipPort", port, "timeOut", 300,
                 "comBegin", -1, "comEnd", -1, "baudRateBegin", 9600, "baudRateEnd", 9600, "parity", 0, "stopbit", 1);
+            Assert.True(r.IsSuccess);
             if (t == SerialPort)
             {
                 var found = XMLSerializer.Deserialize<XmlSerializableDictionary<int, ConnectorParamsSerialPort>>(r.Arguments["param"]);
@@ -233,6 +234,19 @@ namespace ConfiguratorTests
         }
 
         [Fact]
+        public void SerialFindUpToAddress255Ends()
+        {
+            Send("disconnect", SerialPort);
+            var r = Send("findParams", SerialPort, "devAdr", 254, "devAdrBegin", 254, "devAdrEnd", 255, "comBegin", -1, "comEnd", -1,
+                "baudRateBegin", 9600, "baudRateEnd", 9600, "parity", 0, "stopbit", 1);
+            Assert.True(r.IsSuccess);
+            Assert.Empty(XMLSerializer.Deserialize<XmlSerializableDictionary<int, ConnectorParamsSerialPort>>(r.Arguments["param"]));
+        }
+
+        [Fact]
+        public void ModbusWithoutConnectorDisposes() => new Configurator.ModBus.NModbusSerialPort().Dispose();
+
+        [Fact]
         public async Task LockHoldsOtherClientsWritesUntilUnlock()
         {
             Use(TCP);
@@ -254,7 +268,12 @@ namespace ConfiguratorTests
         }
 
         [Fact]
-        public void GetPortListListsSocatPort() => Assert.Contains(F.Port, Send("getPortList", SerialPort).Arguments.Values);
+        public void GetPortListListsSocatPort()
+        {
+            var r = Send("getPortList", SerialPort);
+            Assert.True(r.IsSuccess);
+            Assert.Contains(F.Port, r.Arguments.Values);
+        }
 
         [Fact]
         public void PingGatewayAnswersForLoopback() => Assert.True(Send("pingGateway", TCP, "ipAddr", "127.0.0.1").IsSuccess);

@@ -105,7 +105,7 @@ namespace Configurator.ModBus
                 _modbusMaster.Dispose();
             }
             _modbusMaster = null;
-            Connector.Disconnect();
+            Connector?.Disconnect();
         }
 
         public override void Dispose()
@@ -116,8 +116,8 @@ namespace Configurator.ModBus
             }
             _modbusMaster = null;
 
-            Connector.Disconnect();
-            Connector.Dispose();
+            Connector?.Disconnect();
+            Connector?.Dispose();
         }
 
         /// <summary>

@@ -62,6 +62,8 @@ namespace Configurator.Protocol
             Thread.Sleep(500);
             lock (_syncObj)
             {
+                // Запросы из очереди закрываются, а не ждут своего таймаута у клиента
+                _requests.ForEach(r => r.RequestContext.Response.Abort());
                 _requests.Clear();
             }
             
@@ -87,7 +89,8 @@ namespace Configurator.Protocol
                 _listener.Close();
             }
 
-            if (_taskThread != null)
+            // A worker that was never started (its listener failed to start) has nothing to join
+            if (_taskThread != null && _taskThread.ThreadState != ThreadState.Unstarted)
             {
                 _isNeedStop = true;
                 _taskThread.Join();
@@ -158,12 +161,14 @@ namespace Configurator.Protocol
                 _taskThread.Start();
             }
             
-            while (!_isNeedStop)
+            // Цикл служит своему слушателю: после ReInit старый цикл выходит и не трогает новый
+            var listener = _listener;
+            while (!_isNeedStop && listener == _listener)
             {
                 HttpListenerContext context = null;
                 try
                 {
-                    context = await _listener.GetContextAsync();
+                    context = await listener.GetContextAsync();
                 }
                 catch (HttpListenerException)
                 {
@@ -187,7 +192,7 @@ namespace Configurator.Protocol
                 }
             }
 
-            _listener.Close();
+            listener.Close();
         }
 
         /// <summary>

@@ -9,11 +9,11 @@ namespace Configurator.Connections.SerialPort
 {
     /// <summary>
     /// Brute-force scan of serial settings for answering devices. A single static stop flag is
-    /// shared by all scans.
+    /// shared by all scans; it is volatile, as Stop is called from another request's thread.
     /// </summary>
     public static class ConnectorFinderSerialPort
     {
-        private static bool _isNeedStop = false;
+        private static volatile bool _isNeedStop = false;
 
         /// <summary>
         /// метод для поиска доступных для подключения устройств, подключенных к COM порту с указанными параметрами
@@ -100,11 +100,10 @@ namespace Configurator.Connections.SerialPort
                             var mb = (TModbus)Activator.CreateInstance(typeof(TModbus), conn);
                             
                             
-                            // If devAdrEnd is 255, the byte counter wraps around to 0 and the loop
-                            // never ends.
-                            for (byte devAdr = devAdrBegin; devAdr <= devAdrEnd; devAdr++)
+                            // The counter is an int, so an end address of 255 ends the loop.
+                            for (int devAdr = devAdrBegin; devAdr <= devAdrEnd; devAdr++)
                             {
-                                if (mb.Connect(devAdr, 50, 50))
+                                if (mb.Connect((byte)devAdr, 50, 50))
                                 {
                                     mb.Disconnect();
                                     // The key packs address and port number together. Address 5 on

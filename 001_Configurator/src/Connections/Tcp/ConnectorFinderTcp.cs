@@ -35,8 +35,9 @@ namespace Configurator.Connections.Tcp
             Byte devAdrBegin = (Byte) cmd.Arguments.getIntVal("devAdrBegin", devAdr);
             Byte devAdrEnd = (Byte) cmd.Arguments.getIntVal("devAdrEnd", devAdr);
 
-            // If the address string doesn't parse, ip stays null and building the endpoint fails.
-            IPAddress.TryParse(ipAddress, out var ip);
+            // An address string that doesn't parse gives an empty result.
+            if (!IPAddress.TryParse(ipAddress, out var ip))
+                return new XmlSerializableDictionary<Int32, ConnectorTcpClient>();
             var connectParams = new ConnectorTcpClient(new IPEndPoint(ip, port));
             var connectTcp = new ConnectorTcp(connectParams);
             // A missing timeOut argument sets the read timeout to 0, replacing the default 250 set

@@ -31,7 +31,8 @@ namespace Configurator.Protocol.Connection
             }
             catch(Exception)
             {
-
+                result.CommandError.Code = 1;
+                result.CommandError.Message = "Cant get connector parameters";
             }
             
 
@@ -128,6 +129,7 @@ namespace Configurator.Protocol.Connection
                 return result;
             }
 
+            result.IsSuccess = true;
             return result;
         }
 
@@ -152,6 +154,7 @@ namespace Configurator.Protocol.Connection
                     result.Arguments.Add(i.ToString(), arr[i]);
                 }
 
+                result.IsSuccess = true;
             }
             catch 
             {

@@ -122,8 +122,9 @@ namespace Configurator.Protocol.Connection
 
             }catch (NullReferenceException)
             {
-                // If Modbus is not set up, the call ends up in this catch and the result goes back
-                // with no error code and IsSuccess still false.
+                // If Modbus is not set up, the call ends up in this catch and fails with code 1.
+                res.CommandError.Code = 1;
+                res.CommandError.Message = $"Modbus is not set up";
                 return res;
             }
 
