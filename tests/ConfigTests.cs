@@ -1,5 +1,10 @@
 using System;
+using System.IO;
+using System.IO.Ports;
+using ConfiguratorTypes;
+using ConfiguratorTypes.Connections;
 using ConfiguratorTypes.Devices.Schemas;
+using ConfiguratorTypes.Protocol;
 using Xunit;
 
 namespace ConfiguratorTests
@@ -25,6 +30,8 @@ namespace ConfiguratorTests
             Assert.True(loaded.GetRegisterValue(ENCoilType.Output, 1));
             Assert.False(loaded.GetRegisterValue(ENCoilType.Output, 0));
             Assert.Equal("Котельная №2", loaded.userComments);
+            // Файл не записан: ошибка, а не тихая потеря
+            Assert.Throws<IOException>(() => ui.SaveConfigToFile(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "config.xml")));
         }
 
         [Theory]
@@ -59,6 +66,24 @@ namespace ConfiguratorTests
             config.SetRegisterValue(ENRegisterType.Holding, 0, 0);
             config.SetRegisterFormattedValue(ENRegisterType.Holding, 0, formatted);
             Assert.Equal(raw, config.GetRegisterValue(ENRegisterType.Holding, 0));
+        }
+
+        [Fact]
+        public void TcpConnector_AddressTextParsedAndCompared()
+        {
+            Assert.Null(ConnectorTcpClient.GetEndPoint("127.0.0.1"));
+            Assert.Null(ConnectorTcpClient.GetEndPoint(""));
+            // Оба прочитаны из XML, как в файле проекта: EndPoint нет, сравнивается текст адреса
+            var xml = XMLSerializer.Serialize(new ConnectorTcpClient(ConnectorTcpClient.GetEndPoint("127.0.0.1:502"), true));
+            Assert.True(XMLSerializer.Deserialize<ConnectorTcpClient>(xml).IsEqual(XMLSerializer.Deserialize<ConnectorTcpClient>(xml)));
+        }
+
+        [Fact]
+        public void ConnectionOptionsAndArgumentsReadByText()
+        {
+            Assert.Equal(StopBits.OnePointFive, Utils.RegToStopBits(new[] { new Option(1, "One"), new Option(3, "OnePointFive") }, 3));
+            // Текст, что не разбирается, даёт значение по умолчанию
+            Assert.Equal(2.5f, new XmlSerializableDictionary<string, string> { ["f"] = "нет" }.getFloatVal("f", 2.5f));
         }
 
         [Fact]

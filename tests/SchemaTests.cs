@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Linq;
 using ConfiguratorTypes.Devices;
 using ConfiguratorTypes.Devices.Schemas;
@@ -70,6 +72,30 @@ namespace ConfiguratorTests
             Assert.Throws<IndexOutOfRangeException>(() => ui.SetRegisterFormattedValue(ENRegisterType.Holding, 1, 60));
             Assert.Throws<IndexOutOfRangeException>(() => ui.SetRegisterFormattedValue(ENRegisterType.Holding, 1, -60));
             Assert.Equal(200u, ui.GetRegisterValue(ENRegisterType.Holding, 1));
+        }
+
+        [Fact]
+        public void SchemaNumbers_ReadUnderDotCultureAnd32BitDefaultsKept()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+            DeviceSchema schema;
+            try
+            {
+                schema = Sample.Load("<Schema><Model>T</Model><Registers>" +
+                    "<Register adr='0' dataType='unsigned' valueFactor='0.1' minValue='1.5' maxValue='100' />" +
+                    "<Register adr='2' dataType='uint32be' defaultValue='70000' /></Registers></Schema>");
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+            var factor = schema.HoldingRegisters[0].MutableDataTemplate;
+            Assert.Equal(0.1f, factor.ValueFactor);
+            Assert.Equal(1.5, factor.MinValue);
+
+            var config = new DeviceConfig(schema, null, false);
+            Assert.Equal(70000u, config.GetRegisterValue(ENRegisterType.Holding, 2));
+            config.SetRegisterValue(ENRegisterType.Holding, 2, 1);
+            config.SetDefaultValues(null);
+            Assert.Equal(70000u, config.GetRegisterValue(ENRegisterType.Holding, 2));
         }
 
         [Theory]

@@ -175,14 +175,14 @@ namespace ConfiguratorTypes
             if (opt.Text.ToLower().Trim().Length == 1 && opt.Text.ToLower().Trim() == "0") return StopBits.None;
             else if (opt.Text.ToLower().Trim().Length == 1 && opt.Text.ToLower().Trim() == "1") return StopBits.One;
             else if (opt.Text.ToLower().Trim().Length == 1 && opt.Text.ToLower().Trim() == "2") return StopBits.Two;
-            // Order matters: "1.5" text containing "one" or "1 стоп" resolves to One before the
-            // OnePointFive test is reached. Anything unrecognised gives One.
+            // Order matters: OnePointFive is tested before "one", which its text contains.
+            // Anything unrecognised gives One.
             if (opt.Text.ToLower().Contains("1 стоп")) return StopBits.One;
             else if (opt.Text.ToLower().Contains("2 стоп")) return StopBits.Two;
             else if (opt.Text.ToLower().Contains("none") || opt.Text.ToLower().Contains("нет")) return StopBits.None;
+            else if (opt.Text.ToLower().Contains("onepointfive") || opt.Text.ToLower().Contains("полтора") || opt.Text.ToLower().Contains("1.5")) return StopBits.OnePointFive;
             else if (opt.Text.ToLower().Contains("one") || opt.Text.ToLower().Contains("один")) return StopBits.One;
             else if (opt.Text.ToLower().Contains("two") || opt.Text.ToLower().Contains("два")) return StopBits.Two;
-            else if (opt.Text.ToLower().Contains("onepointfive") || opt.Text.ToLower().Contains("полтора") || opt.Text.ToLower().Contains("1.5")) return StopBits.OnePointFive;
 
             return stopBits;
         }

@@ -18,9 +18,8 @@ namespace ConfiguratorTypes
             if (!ContainsKey(key)) return defVal;
             string val = this[key].ToString();
             int ret = defVal;
-            // TryParse writes 0 into ret when parsing fails, so unparsable text returns 0, not
-            // defVal.
-            int.TryParse(val, out ret);
+            // TryParse writes 0 into ret when parsing fails, so defVal is put back then.
+            if (!int.TryParse(val, out ret)) ret = defVal;
             return ret;
         }
 
@@ -37,9 +36,9 @@ namespace ConfiguratorTypes
             if (!ContainsKey(key)) return defVal;
             string val = this[key].ToString();
             float ret = defVal;
-            // On failure ret becomes 0, not defVal. Parsing uses the current culture's decimal
+            // On failure defVal is put back. Parsing uses the current culture's decimal
             // separator.
-            float.TryParse(val, out ret);
+            if (!float.TryParse(val, out ret)) ret = defVal;
             return ret;
         }
         ///<summary> Получает значение bool по ключу, или defVal если не удалось </summary>
@@ -48,8 +47,8 @@ namespace ConfiguratorTypes
             if (!ContainsKey(key)) return defVal;
             string val = this[key].ToString();
             bool ret = defVal;
-            // On failure ret becomes false, not defVal.
-            bool.TryParse(val, out ret);
+            // On failure defVal is put back.
+            if (!bool.TryParse(val, out ret)) ret = defVal;
             return ret;
         }
 

@@ -247,7 +247,7 @@ namespace WinConfiguratorWPF
 				MessageBox.Show("Не удалось подключиться к серверу. Доступно только offline-редактирование");
 				// When the server rejects the parameters, the active entry falls back to what the
 				// server reports, or to defaults if it reports nothing.
-				var connParams = (ConnectorParamsSerialPort)CommandSender.SendGetConnectorParams();
+				var connParams = CommandSender.SendGetConnectorParams() as ConnectorParamsSerialPort;
 
 				if (connParams == null)
 					connParams = new();

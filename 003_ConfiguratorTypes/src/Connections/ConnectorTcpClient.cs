@@ -56,10 +56,9 @@ namespace ConfiguratorTypes.Connections
 
         public static IPEndPoint GetEndPoint(string ipAddrAndPort)
         {
-            // Empty pieces are dropped, so input without a port throws IndexOutOfRangeException on
-            // data[1] instead of returning null.
+            // Empty pieces are dropped, so input without an address or a port gives null.
             string[] data = ipAddrAndPort.Split(new[] {':'}, System.StringSplitOptions.RemoveEmptyEntries);
-            if (IPAddress.TryParse(data[0], out IPAddress addr))
+            if (data.Length > 1 && IPAddress.TryParse(data[0], out IPAddress addr))
             {
                 if (int.TryParse(data[1], out int port))
                 {
@@ -87,10 +86,10 @@ namespace ConfiguratorTypes.Connections
                 if (GetConnectionType() == connectorParams.GetConnectionType())
                 {
                     // An instance loaded from XML has only EndPointStr, so the text forms are
-                    // compared in that case.
+                    // compared in that case, on this side too.
                     if (connectorTcpClient.EndPoint == null)
                     {
-                        return connectorTcpClient.EndPointStr?.Equals(EndPoint?.ToString()) ?? false;
+                        return connectorTcpClient.EndPointStr?.Equals(EndPoint?.ToString() ?? EndPointStr) ?? false;
                     }
 
                     return connectorTcpClient.EndPoint.Equals(EndPoint);

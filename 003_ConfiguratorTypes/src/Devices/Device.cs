@@ -191,26 +191,31 @@ namespace ConfiguratorTypes.Devices
         /// </summary>
         public void ReadAllRegisterData()
         {
-            // Set before any traffic. WriteRegisterData treats a connection register as changed
-            // while this is still false.
-            IsValuesReaded = true;
-
             readProgress = 0;
 
             RecalculateUserExpressions(OnlineConfig);
 
-            // The lock is released in both branches. When the lock is not taken, an exception
-            // reports that another user is reading.
+            // The lock is released in both branches, and also when a read throws. When the lock is
+            // not taken, an exception reports that another user is reading.
             if (_commandSender.SendLock()) 
             {
                 var connType = GetConnectionType();
 
-                ReadAllRegisterData(ENRegisterType.Holding, connType);
-                ReadAllRegisterData(ENRegisterType.Input, connType);
-                ReadAllCoilData(ENCoilType.Input, connType);
-                ReadAllCoilData(ENCoilType.Output, connType);
+                try
+                {
+                    ReadAllRegisterData(ENRegisterType.Holding, connType);
+                    ReadAllRegisterData(ENRegisterType.Input, connType);
+                    ReadAllCoilData(ENCoilType.Input, connType);
+                    ReadAllCoilData(ENCoilType.Output, connType);
 
-                _commandSender.SendUnlock();
+                    // Set only once all reads succeeded. WriteRegisterData treats a connection
+                    // register as changed while this is still false.
+                    IsValuesReaded = true;
+                }
+                finally
+                {
+                    _commandSender.SendUnlock();
+                }
                 ExecOnReadUserMethods();
                 RecalculateUserExpressions(OnlineConfig);
             }
@@ -853,11 +858,17 @@ namespace ConfiguratorTypes.Devices
 
             if (_commandSender.SendLock())
             {
-                WriteAllRegisterData(ENRegisterType.Holding, GetConnectionType());
-                WriteAllRegisterData(ENRegisterType.Input, GetConnectionType());
-                WriteKickRegister(GetConnectionType());
-
-                _commandSender.SendUnlock();
+                // The lock is released also when a write throws
+                try
+                {
+                    WriteAllRegisterData(ENRegisterType.Holding, GetConnectionType());
+                    WriteAllRegisterData(ENRegisterType.Input, GetConnectionType());
+                    WriteKickRegister(GetConnectionType());
+                }
+                finally
+                {
+                    _commandSender.SendUnlock();
+                }
                 ExecAfterWrite();
             }
             else

@@ -294,7 +294,9 @@ namespace ConfiguratorTypes.Protocol
 
             string type = res.Arguments.getStringVal("type", ""), par = res.Arguments.getStringVal("param", "");
 
-            // The reply is always parsed as serial-port parameters, whatever "type" says.
+            // The reply is parsed as the parameters of the connection "type" names.
+            if (type == ENConnectorType.TCP.ToString() || type == ENConnectorType.OverTcp.ToString())
+                return XMLSerializer.Deserialize<ConnectorTcpClient>(par);
             return XMLSerializer.Deserialize<ConnectorParamsSerialPort>(par);
         }
 
@@ -549,6 +551,14 @@ namespace ConfiguratorTypes.Protocol
             // command arguments.
             cmd.Arguments.Add("vals", XMLSerializer.Serialize<DataWrapper<T>>(new DataWrapper<T>(vals)));
 
+            // Unlike reads, the 120 limit is checked before the write is sent, so the device is not
+            // changed when false is returned.
+            if (vals.Length > 120)
+            {
+                Console.WriteLine("Count must be less 120");
+                return result;
+            }
+
             if (!IsConnected)
                 if (!SendConnect(dev, connType, schema))
                 {
@@ -561,14 +571,6 @@ namespace ConfiguratorTypes.Protocol
             if (!res.IsSuccess)
             {
                 Console.WriteLine(res.CommandError.Message);
-                return result;
-            }
-
-            // As with reads, the 120 limit is checked after the write has been sent, so the device
-            // may already be changed when false is returned.
-            if (vals.Length > 120)
-            {
-                Console.WriteLine("Count must be less 120");
                 return result;
             }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 
 namespace ConfiguratorTypes.Tools
@@ -49,10 +50,9 @@ namespace ConfiguratorTypes.Tools
         ///<summary> Получить аттрибут-float, если не удасться то - вернет def </summary>
         public static float GetAttributeFloat(this XmlNode node, string atrName, float defValue)
         {
-            // Dots are replaced with commas before parsing with the current culture, so "1.5"
-            // parses only where the comma is the decimal separator. Under a culture that uses
-            // dots, it yields defValue or a misread value.
-            if (node.TryGetAttribute(atrName, out XmlNode atr) && float.TryParse(atr.InnerText.Replace('.', ','), out float outVal))
+            // Commas are taken as dots and the text parsed with the invariant culture, so "1.5" and
+            // "1,5" both give 1.5 under any culture.
+            if (node.TryGetAttribute(atrName, out XmlNode atr) && float.TryParse(atr.InnerText.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float outVal))
                 return outVal;
             else return defValue;
         }

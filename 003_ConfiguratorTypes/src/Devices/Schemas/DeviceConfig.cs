@@ -31,19 +31,26 @@ namespace ConfiguratorTypes.Devices.Schemas
 
             foreach (var reg in schema.InputRegisters)
             {
-                // Defaults are cut to 16 bits here, so a 32-bit default keeps only its low word.
-                _inputRegisters.Add(reg.Key, (ushort)reg.Value.DefaultValue);
+                // 32-bit integer defaults are kept whole; other defaults are cut to their low word.
+                _inputRegisters.Add(reg.Key, GetDefaultRawValue(reg.Value));
                 _mutableDataInputRegisters.Add(reg.Key, new RegisterMutableData(reg.Value.MutableDataTemplate));
             }
 
             foreach (var reg in schema.HoldingRegisters)
             {
-                _holdingRegisters.Add(reg.Key, (ushort)reg.Value.DefaultValue);
+                _holdingRegisters.Add(reg.Key, GetDefaultRawValue(reg.Value));
                 _mutableDataHoldingRegisters.Add(reg.Key, new RegisterMutableData(reg.Value.MutableDataTemplate));
             }
 
             UserCalculation = new Calculation(device, this, _schema.CalculationMethods, isReadOnly);         
         }
+
+        /// <summary>
+        /// Значение по умолчанию в регистре: 32-битные целые целиком, остальные типы - младшее слово
+        /// </summary>
+        private static uint GetDefaultRawValue(Register reg) =>
+            reg.DataType == ENDataType.Int32BE || reg.DataType == ENDataType.Int32LE || reg.DataType == ENDataType.UInt32BE || reg.DataType == ENDataType.UInt32LE
+                ? (uint)reg.DefaultValue : (ushort)reg.DefaultValue;
         
         /// <summary>
         /// Редактируемая часть регистров
@@ -119,7 +126,7 @@ namespace ConfiguratorTypes.Devices.Schemas
                 {
                     if (reg.IsDefaultValueDefine)
                     {
-                        values[reg.Adr] = (ushort)reg.DefaultValue;
+                        values[reg.Adr] = GetDefaultRawValue(reg);
                         // Resetting a register also resets its mutable data from the template,
                         // undoing any change to scale factor or digits.
                         mutableData[reg.Adr] = new RegisterMutableData(reg.MutableDataTemplate);
@@ -762,15 +769,16 @@ namespace ConfiguratorTypes.Devices.Schemas
 
         public void SaveConfigToFile(string fileName)
         {
-            // The document is built before the try, so errors while building still propagate; only
-            // save errors are discarded.
+            // The document is built before the try, so errors while building propagate as they are;
+            // a save error is passed on with the file name.
             XmlDocument xmldoc = SaveConfig();
             try
             {
                 xmldoc.Save(fileName);
             }
-            catch
+            catch (Exception ex)
             {
+                throw new IOException($"Не удалось сохранить конфигурацию в файл {fileName}: {ex.Message}", ex);
             }
         }
 

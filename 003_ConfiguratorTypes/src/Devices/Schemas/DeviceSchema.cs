@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml;
@@ -209,9 +210,9 @@ namespace ConfiguratorTypes.Devices.Schemas
 
                 // заполняем значение множителя
                 float valueFactor = 1;
-                // The dot is replaced with a comma before float.TryParse, so "0.1" parses as 0.1
-                // only under a culture whose decimal separator is a comma.
-                var valueFactorStr = node.GetAttributeString("valueFactor", "1").Trim().Replace('.', ',');
+                // A comma is taken as a dot and the number parsed with the invariant culture, so "0.1"
+                // and "0,1" both give 0.1 under any culture.
+                var valueFactorStr = node.GetAttributeString("valueFactor", "1").Trim().Replace(',', '.');
                 if (valueFactorStr.Length >= 1)
                 {
                     var isReverse = false;
@@ -227,7 +228,7 @@ namespace ConfiguratorTypes.Devices.Schemas
                     // When the text is not a number, the whole original attribute, including any R
                     // prefix, becomes the expression, and the numeric factor becomes 1 (or -1 if
                     // reversed).
-                    if (!float.TryParse(valueFactorStr, out valueFactor))
+                    if (!float.TryParse(valueFactorStr, NumberStyles.Float, CultureInfo.InvariantCulture, out valueFactor))
                     {
                         calcExpressions.valueFactorExpression = node.GetAttributeString("valueFactor", "1").Trim();
                         valueFactor = 1;
