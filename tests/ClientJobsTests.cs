@@ -125,6 +125,76 @@ namespace ConfiguratorTests
             Assert.NotNull(Find(1, p));
         }
 
+        /// <summary> Блокировка от другого клиента (127.0.0.2) берётся, то есть свободна; сразу снимается </summary>
+        static bool LockIsFree()
+        {
+            var free = ServerFixture.Post(ServerFixture.Cmd("lock", SerialPort), "127.0.0.2").IsSuccess;
+            ServerFixture.Post(ServerFixture.Cmd("unlock", SerialPort), "127.0.0.2");
+            return free;
+        }
+
+        [Fact]
+        public void FailedReadAndWriteReleaseServerLock()
+        {
+            // Устройства 2 нет: чтение и запись бросают, взяв блокировку сервера
+            var dev = new Device(Cm.Schemas.GetSchema("RX100"), 2, Cm.CommandSender, "RX100", F.Params(TCP));
+            Assert.True(Cm.CommandSender.SendSetConnectorParams(F.Params(TCP)));
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => dev.ReadAllRegisterData());
+                Assert.False(dev.IsValuesReaded);
+                Assert.True(LockIsFree());
+                Assert.ThrowsAny<Exception>(() => dev.WriteAllRegisterData());
+                Assert.True(LockIsFree());
+            }
+            finally
+            {
+                Cm.CommandSender.SendUnlock();
+            }
+        }
+
+        [Fact]
+        public void WriteOfMoreThan120RegistersIsRefusedUnsent()
+        {
+            Assert.True(Cm.ConnectToDevice(Dev(TCP)));
+            Assert.False(Cm.CommandSender.SendWriteHoldingRegisters(1, 500, Enumerable.Repeat((ushort)7, 121).ToArray(), null, TCP));
+            Assert.Equal(new ushort[] { 0 }, Cm.CommandSender.SendReadHoldingRegisters(1, 500, 1, null, TCP));
+        }
+
+        [Fact]
+        public void ConnectorParamsComeBackOfTheirKind()
+        {
+            Assert.True(Cm.CommandSender.SendSetConnectorParams(F.Params(OverTcp)));
+            Assert.True(F.Params(OverTcp).IsEqual(Assert.IsType<ConnectorTcpClient>(Cm.CommandSender.SendGetConnectorParams())));
+            Assert.True(Cm.CommandSender.SendSetConnectorParams(F.Params(SerialPort)));
+            Assert.Equal(F.Port, Assert.IsType<ConnectorParamsSerialPort>(Cm.CommandSender.SendGetConnectorParams()).PortName);
+        }
+
+        /// <summary> Первый запуск клиента без settings.xml или с испорченным: настройки по умолчанию. Каталог меняется
+        /// в коллекции Server, пока другие её тесты не идут </summary>
+        [Fact]
+        public void ClientSettingsWithoutReadableFileKeepDefaults()
+        {
+            var type = typeof(ClientManager).Assembly.GetType("WinConfiguratorWPF.Settings");
+            var cwd = Environment.CurrentDirectory;
+            var dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            try
+            {
+                Environment.CurrentDirectory = dir;
+                foreach (var content in new[] { null, "<Root><ServerURL>" })
+                {
+                    if (content != null) File.WriteAllText("settings.xml", content);
+                    Assert.Equal("http://localhost:8084/", type.GetProperty("ServerUrl").GetValue(Activator.CreateInstance(type, true)));
+                }
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                Directory.Delete(dir, true);
+            }
+        }
+
         [Fact]
         public void ProjectSavesAndLoadsDevices()
         {

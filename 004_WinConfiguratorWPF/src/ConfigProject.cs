@@ -111,11 +111,11 @@ namespace WinConfiguratorWPF
 				if (currentDeviceDescriptor.DeserializeFromXml(devDescriptorNode))
 				{
 					deviceDescriptors.Add(currentDeviceDescriptor);
-					// Progress is measured before the increment, so it never reaches 100; with 4
-					// devices the values are 0, 25, 50 and 75.
-					LoadProgress = (int)(100f * ((float)cur / (float)count));
-					cur += 1;
 				}
+				// Progress counts every entry once it is handled, so it reaches 100; with 4
+				// devices the values are 25, 50, 75 and 100.
+				cur += 1;
+				LoadProgress = (int)(100f * ((float)cur / (float)count));
 			}
 
 			// The devices are created in the constructor, so loading a project also adds them to
@@ -162,13 +162,13 @@ namespace WinConfiguratorWPF
 
 				try
 				{
-					// A device whose UI config fails to load is dropped without a message and is
-					// never added.
+					// A device whose UI config fails to load is still added, with its default
+					// values and a message, so the next save keeps it in the project.
 					device.UiConfig.LoadConfig(deviceDescriptor.UiConfigContent);
 				}
 				catch
 				{
-					continue;
+					System.Windows.MessageBox.Show("Не удалось загрузить конфигурацию устройства: " + deviceDescriptor.Name + " При загрузке проекта");
 				}
 
 				device.ExecOnLoadUserMethod();

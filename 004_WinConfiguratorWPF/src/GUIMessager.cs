@@ -75,7 +75,7 @@ namespace WinConfiguratorWPF
         /// <param name="message"></param>
         private void renderMessage(GUIMessage message)
         {
-            if (statusBlock == null)
+            if (statusBlock == null || message == null)
                 return;
 
             // The background colour reflects the message type. A type not listed here leaves the
@@ -111,7 +111,8 @@ namespace WinConfiguratorWPF
         {
             if (logType == ENLogType.Row)
             {
-                GUIMessage message = messages.Last();
+                // Before the first message there is nothing to show
+                GUIMessage message = messages.LastOrDefault();
                 renderMessage(message);
             }
             else
@@ -135,14 +136,14 @@ namespace WinConfiguratorWPF
         }
 
         /// <summary>
-        /// Every message is kept in the history. Only the new one is rendered here, whatever the
-        /// current log mode.
+        /// Every message is kept in the history and shown in the current log mode: the new one
+        /// alone, or the history list with it.
         /// </summary>
         private void addMessage(string message, string category,
             ENMessageType type)
         {
             messages.Add(new GUIMessage(message,category, type));
-            renderMessage(messages.Last());
+            renderMessage();
         }
 
         public void success(string message, string category) 

@@ -92,8 +92,8 @@ namespace WinConfiguratorWPF
                 Parity = 0,
                 StopBit = 1,                
             };
-            // When settings.xml cannot be read or parsed, LoadFromXml ends the process with exit
-            // code 1, so no Settings instance is returned.
+            // When settings.xml cannot be read or parsed, these defaults stay; SaveToFile writes
+            // a new file later.
             LoadFromXml();
         }
 
@@ -143,7 +143,6 @@ namespace WinConfiguratorWPF
             catch
             {
                 xDoc = null;
-                System.Environment.Exit(1);
             }
             if (xDoc == null) return;
 

@@ -36,13 +36,14 @@ namespace WinConfiguratorWPF
             progressBar.Visibility = Visibility.Visible;
             progressBar.Value = 10;
 
+            // While this flag is set, lookups return -1 or null and allocation throws, because
+            // _elements is still being filled. It is set before the constructor returns.
+            _isUiCreating = true;
+
             // Controls are created on the dispatcher in three separate Invoke calls from a worker
             // thread, so the UI can redraw the progress bar between blocks.
             var thread = new Thread(() =>
             {
-                // While this flag is set, lookups return -1 or null and allocation throws, because
-                // _elements is still being filled.
-                _isUiCreating = true;
                 Thread.Sleep(200);
 
                 void CreateElements(EControlType controlType)

@@ -20,7 +20,9 @@ namespace WinConfiguratorWPF.Command
         {
             var endPoint = ConnectorTcpClient.GetEndPoint(IpAddr + ":" + Port);
             var connectorParams = new ConnectorTcpClient(endPoint, IsModbusTcp);
-            int.TryParse(SlaveId, out adr);
+            // An id that does not parse is not probed as broadcast address 0
+            if (!int.TryParse(SlaveId, out adr))
+                return false;
             // The casts to byte keep only the low 8 bits, so an id of 256 becomes 0.
             ClientManager.ConnectToDevice((byte)adr, connectorParams);
             var model = ClientManager.CommandSender.SendReadModel((byte)adr, IsModbusTcp ? ENConnectorType.TCP : ENConnectorType.OverTcp, 400);

@@ -28,17 +28,16 @@ namespace WinConfiguratorWPF.Protocol
                 // non-ASCII text takes several bytes.
                 req.ContentLength = sendBuffer.Length;
                 req.Timeout = timeout;
-                Stream st = req.GetRequestStream();
-                st.Write(sendBuffer, 0, sendBuffer.Length);
-                st.Close();
-                WebResponse wr = req.GetResponse();
-                using (st = wr.GetResponseStream())
+                // Request stream and response are closed also when writing or reading throws
+                using (Stream st = req.GetRequestStream())
+                    st.Write(sendBuffer, 0, sendBuffer.Length);
+                using (WebResponse wr = req.GetResponse())
+                using (Stream st = wr.GetResponseStream())
                 {
                     StreamReader sr = new StreamReader(st);
                     string xmlResult = sr.ReadToEnd();
                     result = XMLSerializer.Deserialize<CommandResult>(xmlResult);
                 }
-                wr.Close();
             }
             catch (Exception e)
             {

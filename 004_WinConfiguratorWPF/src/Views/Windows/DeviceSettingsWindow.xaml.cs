@@ -132,9 +132,12 @@ namespace WinConfiguratorWPF.Views.Windows {
         private void bTest_Click(object sender, RoutedEventArgs e) {
             int slaveType = 1;
             if (IsRtuMode) {
-                // If parsing fails, slaveType becomes 0. Values above 255 wrap when cast to byte:
-                // 256 gives 0 and 300 gives 44.
-                Int32.TryParse(tbAdr.Text, out slaveType);
+                // Text that is not an address from 0 to 255 is not probed, so the cast to byte
+                // below cannot wrap.
+                if (!Int32.TryParse(tbAdr.Text, out slaveType) || slaveType < 0 || slaveType > 255) {
+                    MessageBox.Show("Не удалось определить modbus-адрес устройства");
+                    return;
+                }
                 setSelectedPortSettings();
                 var prms = currPortSettings;
                 bTestResult.Visibility = Visibility.Visible;
@@ -218,9 +221,12 @@ namespace WinConfiguratorWPF.Views.Windows {
         }
 
         private void bSave_Click(object sender, RoutedEventArgs e) {
-            // A failed parse leaves the address at 0. Unlike the TCP branch, the RTU branch does
-            // not reject 0.
-            Byte.TryParse(tbAdr.Text, out Byte slaveType);
+            // Text that does not parse is refused in RTU mode. Unlike the TCP branch, the RTU
+            // branch does not reject 0.
+            if (!Byte.TryParse(tbAdr.Text, out Byte slaveType) && IsRtuMode) {
+                MessageBox.Show("Не удалось определить modbus-адрес устройства");
+                return;
+            }
             bool anyChanged = false;
             if (IsRtuMode) {
                 string portname = "";
@@ -228,6 +234,9 @@ namespace WinConfiguratorWPF.Views.Windows {
                     portname = (string)cbPort.SelectedItem;
                 }
 
+                // The working copy takes the chosen port settings first, so a change of speed,
+                // parity or stop bits alone counts as a change.
+                setSelectedPortSettings();
                 ConnectorParamsSerialPort currentPortSettings = device.ConnectorParams as ConnectorParamsSerialPort;
                 if (!device.ConnectorParams.IsEqual(currPortSettings) ||
                     device.Address != slaveType || currentPortSettings?.PortName != portname)
@@ -277,11 +286,11 @@ namespace WinConfiguratorWPF.Views.Windows {
                 else {
                     var connectorParams = device.ConnectorParams as ConnectorTcpClient;
                     // Any change to slave id, IP, port or mode gives a new hash from the anonymous
-                    // object, and only then is a new connector built and checked for clashes. If
-                    // only the timeout or name changed, the existing connector is kept and gets
-                    // its timeout updated. Two different inputs could still share a hash and be
-                    // taken as unchanged.
-                    if (!DeviceTcpHashCode.Equals(
+                    // object, and only then is a new connector built and checked for clashes; so
+                    // is it for a device that has no TCP connector yet. If only the timeout or name
+                    // changed, the existing connector is kept and gets its timeout updated. Two
+                    // different inputs could still share a hash and be taken as unchanged.
+                    if (connectorParams == null || !DeviceTcpHashCode.Equals(
                         new { SlaveId = SlaveId.Text, IpAddress = IpAddress.Text, Port = Port.Text, IsModbusTcp }.GetHashCode())) {
                         var endPoint =
                             ConnectorTcpClient.GetEndPoint(IpAddress.Text + ":" + Port

@@ -427,7 +427,8 @@ namespace WinConfiguratorWPF.Views.Windows
             //иначе используем выбранную схему для определения устройства
             else
             {
-                if (portSettings != null && _clientManager.Schemas.SchemasByModel.ContainsKey((string)cbDev.SelectedValue)) schema = _clientManager.Schemas.SchemasByModel[(string)cbDev.SelectedValue];
+                // An RTU model chosen by hand is taken with or without a port
+                if (connectorTcpIp == null && _clientManager.Schemas.SchemasByModel.ContainsKey((string)cbDev.SelectedValue)) schema = _clientManager.Schemas.SchemasByModel[(string)cbDev.SelectedValue];
                 else if (connectorTcpIp != null && _clientManager.Schemas.SchemasByModel.ContainsKey((string)TcpDevice.SelectedValue)) schema = _clientManager.Schemas.SchemasByModel[(string)TcpDevice.SelectedValue];
                 else return null;
             }
@@ -613,12 +614,18 @@ namespace WinConfiguratorWPF.Views.Windows
             }
             else
             {
-                // Convert.ToByte throws on empty or non-numeric text or values over 255. This
-                // happens before the TCP validity checks below.
+                // Empty or non-numeric text or values over 255 are refused with a message before
+                // the TCP validity checks below.
+                if (!byte.TryParse(IsRtuMode ? tbAdrFirst.Text : SlaveIdStart_searchTcp.Text, out var adrFirst) ||
+                    !byte.TryParse(IsRtuMode ? tbAdrLast.Text : SlaveIdEnd_searchTcp.Text, out var adrLast))
+                {
+                    System.Windows.MessageBox.Show("Не удалось определить modbus-адрес устройства");
+                    return;
+                }
                 DevFindFilter filter = new DevFindFilter
                 {
-                    ModbusArdFirst = Convert.ToByte(IsRtuMode ? tbAdrFirst.Text : SlaveIdStart_searchTcp.Text),
-                    ModbusArdLast = Convert.ToByte(IsRtuMode ? tbAdrLast.Text : SlaveIdEnd_searchTcp.Text),
+                    ModbusArdFirst = adrFirst,
+                    ModbusArdLast = adrLast,
                 };
 
                 //проверки

@@ -279,10 +279,9 @@ namespace WinConfiguratorWPF.Views.Windows {
                     var connection = new ConnectorTcpClient(ConnectorTcpClient.GetEndPoint(ipPort), IsModbusToTcp);
 
                     var timeout = 100;
-                    // If the timeout text is not a number, TryParse sets timeout to 0, not the
-                    // default of 100.
+                    // If the timeout text is not a number, the default of 100 is kept.
                     Application.Current.Dispatcher.Invoke(new Action(() => {
-                        int.TryParse(edTimeout.Text, out timeout);
+                        if (!int.TryParse(edTimeout.Text, out timeout)) timeout = 100;
                         connection.TimeOutModbus = timeout;
                     }));
 
