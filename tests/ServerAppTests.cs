@@ -1,4 +1,4 @@
-// Программа сервера 005, как её запускает README: Mono под xvfb-run -a, с аргументом hide, из своего рабочего каталога,
+// Программа сервера 005, как её запускает README: Mono под xvfb-run -a, из своего рабочего каталога,
 // где settings.xml даёт ей свой порт (8084 занят ядром сервера других тестов).
 using System.Diagnostics;
 using System.IO;
@@ -12,16 +12,28 @@ namespace ConfiguratorTests
 {
     public class ServerAppTests
     {
+        /// <summary> Запуск в новом каталоге с этим settings.xml; setsid: xvfb-run, его Xvfb и mono — одна группа процессов </summary>
+        static Process Start(string dir, string settings, string args)
+        {
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "settings.xml"), settings);
+            return Process.Start(new ProcessStartInfo("setsid", $"xvfb-run -a mono {ServerFixture.Root}/build/Server/RaldevexConfiguratorServer.exe {args}")
+                { WorkingDirectory = dir, UseShellExecute = false });
+        }
+
+        /// <summary> Группа убивается, если программа ещё идёт </summary>
+        static void Stop(Process p, string dir)
+        {
+            if (!p.HasExited) Process.Start("kill", $"-9 -- -{p.Id}").WaitForExit();
+            Directory.Delete(dir, true);
+        }
+
         [Fact]
         public void ServerProgramAnswersAndClosesOnCommand()
         {
             var dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(dir);
             var url = $"http://localhost:{ServerFixture.FreePort()}/";
-            File.WriteAllText(Path.Combine(dir, "settings.xml"), $"<Root><serverURL>{url}</serverURL></Root>");
-            // setsid: xvfb-run, его Xvfb и mono — одна группа процессов, её и убиваем, если программа не закрылась
-            var p = Process.Start(new ProcessStartInfo("setsid", $"xvfb-run -a mono {ServerFixture.Root}/build/Server/RaldevexConfiguratorServer.exe hide")
-                { WorkingDirectory = dir, UseShellExecute = false });
+            var p = Start(dir, $"<Root><serverURL>{url}</serverURL></Root>", "hide");
             try
             {
                 CommandResult r = null;
@@ -34,8 +46,24 @@ namespace ConfiguratorTests
             }
             finally
             {
-                if (!p.HasExited) Process.Start("kill", $"-9 -- -{p.Id}").WaitForExit();
-                Directory.Delete(dir, true);
+                Stop(p, dir);
+            }
+        }
+
+        [Fact]
+        public void ServerProgramWithBrokenSettingsWaitsOnItsMessage()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            var p = Start(dir, "<Root><serverURL>", "");
+            try
+            {
+                // Окно настроек не построилось: причина ждёт в окне сообщения, и ни show пустого окна,
+                // ни его таймер (5 с) программу не роняют
+                Assert.False(p.WaitForExit(8000));
+            }
+            finally
+            {
+                Stop(p, dir);
             }
         }
     }

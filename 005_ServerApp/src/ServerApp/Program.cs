@@ -62,8 +62,12 @@ namespace ServerApp
             {
                 form = new SettingsForm(trayIcon);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Без окна настроек сервер не работает: причина показывается, и программа завершается
+                trayIcon.Visible = false;
+                MessageBox.Show("Не удалось запустить сервер конфигуратора: " + ex.Message);
+                Environment.Exit(1);
             }
 
             bool needShow = true;

@@ -45,6 +45,8 @@ namespace ServerApp
             Application.DoEvents();
             dgClients.DataSource = null;
             dgClients.ReadOnly = true;
+            // Время контакта хранится как DateTime и показывается, как его ToString()
+            cTime.DefaultCellStyle.Format = "G";
 
             // Without elevation only local listening is allowed, so the stored URL is replaced
             // with the fixed localhost one.
@@ -60,11 +62,11 @@ namespace ServerApp
             else
             {
                 rbListenModeOuter.Checked = true;
-                // Selection matches by substring of the stored URL, so when several addresses
-                // match, the last one wins.
+                // Selection matches the host of the stored URL exactly, so 10.0.0.1 is not taken
+                // for 10.0.0.10.
                 for (int i = 0; i < cbOuterPoints.Items.Count; i++)
                 {
-                    if (Settings.Instance.ServerUrl.Contains(cbOuterPoints.Items[i].ToString()))
+                    if (new Uri(Settings.Instance.ServerUrl).Host == cbOuterPoints.Items[i].ToString())
                     {
                         cbOuterPoints.SelectedItem = cbOuterPoints.Items[i];
                     }
@@ -102,8 +104,11 @@ namespace ServerApp
             this._notifyIcon = notifyIcon;
             
             // Setting Checked raises CheckedChanged whenever the value changes, even on a disabled
-            // box. When the task is found, this re-registers it through SetStartupTaskScheduler.
+            // box, so the handler is detached while the found state is shown: the task is not
+            // registered again at every start.
+            cbStartup.CheckedChanged -= cbStartup_CheckedChanged;
             cbStartup.Checked = GetStartupTaskScheduler();
+            cbStartup.CheckedChanged += cbStartup_CheckedChanged;
 
             // Filled once here so the lists appear without waiting for the first 5000 ms timer
             // tick.
@@ -116,6 +121,10 @@ namespace ServerApp
         /// </summary>
         private void updateTimer_Tick(object sender, EventArgs e)
         {
+            // Окно, чей конструктор бросил, не достроено: таймер уже идёт, а менеджера нет
+            if (_appManager == null)
+                return;
+
             //Обновление списока портов
             if (_appManager.ServerManager.Modbus.Connector.Parameters.GetConnectionType() == ConfiguratorTypes.Connections.ENConnectorType.SerialPort)
             {
@@ -148,7 +157,8 @@ namespace ServerApp
                     dgClients.Rows[i2].Cells[0].Value = addr.Key.ToString();
                 }
 
-                dgClients.Rows[i2].Cells[1].Value = addr.Value.ToString();
+                // The time is kept as DateTime, so the sort below puts the latest contact first.
+                dgClients.Rows[i2].Cells[1].Value = addr.Value;
 
                 i2++;
             }
