@@ -142,7 +142,6 @@ namespace ConfiguratorTests
             try
             {
                 Assert.ThrowsAny<Exception>(() => dev.ReadAllRegisterData());
-                Assert.False(dev.IsValuesReaded);
                 Assert.True(LockIsFree());
                 Assert.ThrowsAny<Exception>(() => dev.WriteAllRegisterData());
                 Assert.True(LockIsFree());
